@@ -13,9 +13,6 @@ using System.Net.Http.Headers;
 using System.Collections.Generic;
 using DOTNET_projecty_api_2.Models.TesterResults;
 using System.Linq;
-using DOTNET_projecty_api_2.Models.Drivers;
-using DOTNET_projecty_api_2.Models.Configs;
-using DOTNET_projecty_api_2.Models.EnviromentEntities;
 using System.Data.Common;
 
 namespace DOTNET_projecty_api_2.Controllers.Framework

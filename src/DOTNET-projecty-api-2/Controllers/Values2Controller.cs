@@ -605,7 +605,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     testSetMethods.Period = period;
                 var TestSetFile = testSetMethods.GetTestSetFile();
 
-                ExpertMethods expert_methods = new ExpertMethods(testSetMethods.GetTestSetFile());
+                TestSetMethods expert_methods = new TestSetMethods(testSetMethods.GetTestSetFile());
                     expert_methods.UpdateExpertValue(strings);
 
                 //SAVE (UPDATE / NEW) TestResult
@@ -736,7 +736,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     requestBytes = streamReader.ToArray();
                 }
 
-                value = Encoding.UTF8.GetString(requestBytes);
+                value = value2;
                 string body_data = JsonConvert.SerializeObject(value);
 
                 if(_context.ValuePairs.Any(x => x.terminalID == "NULL" && x.Name == "POST_BODY"))
@@ -807,7 +807,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     testSetMethods.Period = period;
                 var TestSetFile = testSetMethods.GetTestSetFile();
 
-                ExpertMethods expert_methods = new ExpertMethods(testSetMethods.GetTestSetFile());
+                TestSetMethods expert_methods = new TestSetMethods(testSetMethods.GetTestSetFile());
                     expert_methods.UpdateExpertValue(strings);
 
                 //SAVE (UPDATE / NEW) TestResult

@@ -235,7 +235,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                         model.Symbol = item.Symbol;
                         model.Period = item.Period;
                         model.TotalDay = ((int)item.TestDay).ToString();
-                        TestSetMethods setModel = new TestSetMethods(model.TestSetFile);
+                        TestSetMethods setModel = new TestSetMethods(item.TestSetFile);
                         model.Currency = setModel.Currency;
                         model.Deposit = setModel.Deposit;
                         model.Leverage = setModel.Leverage;

@@ -304,7 +304,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
 
             Response.Headers.Add("Host", new NetworkMethods().GetIPAddress());
-            Response.Headers.Add("Expert", new TestSetMethods(tradingParameter.TestSetFile).Expert);
+            Response.Headers.Add("Expert", tradingParameter.Expert);
             Response.Headers.Add("Symbol", tradingParameter.Symbol);
             Response.Headers.Add("Period", tradingParameter.Period);
 
@@ -359,6 +359,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             var v_RESULT_LIFE_DAY = GetDouble("", RESULT_LIFE_DAY).Result;
             var v_RESULT_OFFSET_LIFE_DAY = GetDouble("", RESULT_OFFSET_LIFE_DAY).Result;
 
+            if (_context.TradingParameters.Any())
+            {
+                ResetDatabase();
+            }
+            var nextId = 0;
+
             #region 逐個EA開始過濾，最接近目標的
             foreach (var expert in experts)
             {
@@ -408,14 +414,9 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 }
                 #endregion
 
-                if (_context.TradingParameters.Any())
-                {
-                    ResetDatabase();
-                }
-
                 for (var i = 0; i < list_newresult.Count; i++)
                 {
-                    list_newresult[i].ID = i + 1;
+                    list_newresult[i].ID = ++nextId;
                 }
 
                 _context.TradingParameters.AddRange(list_newresult);
