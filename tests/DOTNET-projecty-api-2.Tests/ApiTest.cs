@@ -18,7 +18,7 @@ namespace DOTNET_projecty_api_2.Tests
     // The real Program, pointed at databases of the tests' own.
     public class ApiFactory : WebApplicationFactory<Program>
     {
-        public const string Server = "Server=localhost;Port=3306;User=user;Password=password;Database=";
+        public const string ServerConnection = "Server=localhost;Port=3306;User=user;Password=password;Database=";
         public const string DataDatabase = "projecty_test";
         public const string MarketDatabase = "projecty_market_test";
 
@@ -28,8 +28,8 @@ namespace DOTNET_projecty_api_2.Tests
             {
                 config.AddInMemoryCollection(new Dictionary<string, string>
                 {
-                    ["ConnectionStrings:DataContext"] = Server + DataDatabase,
-                    ["ConnectionStrings:MarketContext"] = Server + MarketDatabase,
+                    ["ConnectionStrings:DataContext"] = ServerConnection + DataDatabase,
+                    ["ConnectionStrings:MarketContext"] = ServerConnection + MarketDatabase,
                     ["Logging:LogLevel:Default"] = "Warning"
                 });
             });
@@ -67,7 +67,7 @@ namespace DOTNET_projecty_api_2.Tests
 
         private static object Run(string database, string sql, params object[] values)
         {
-            using (var connection = new MySqlConnection(ApiFactory.Server + database))
+            using (var connection = new MySqlConnection(ApiFactory.ServerConnection + database))
             {
                 connection.Open();
                 using (var command = new MySqlCommand(sql, connection))
