@@ -23,7 +23,7 @@ namespace DOTNET_projecty_api_2.Controllers.PAGE
         public int PageNumber { get => _PageNumber; set => _PageNumber = value; }
         public int Lenght { get => _Lenght; set => _Lenght = value; }
 
-        public int TotalPage => this.Lenght / this._PageSize;
+        public int TotalPage => (this.Lenght + this._PageSize - 1) / this._PageSize;
         public int Offset => this._PageSize * this._PageNumber;
         public int Limit => this._PageSize;
 

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using DOTNET_projecty_api_2.DataContexts;
 using DOTNET_projecty_api_2.Models.Parameters;
@@ -40,17 +41,17 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 this.Response.Headers.Add("begin-id", 0.ToString());
                 this.Response.Headers.Add("end-id", 0.ToString());
                 this.Response.Headers.Add("total-pages", 0.ToString());
-                return Ok(new List<Currency>());
+                return Ok(new CurrencyApi() { items = new Currency[0], total_count = 0 });
             }
             var maxValue = _context.Currencies.OrderByDescending(x => x.CurrencyId).First();
             var minValue = _context.Currencies.OrderBy(x => x.CurrencyId).First();
 
-            int totalSymbols = maxValue.CurrencyId - minValue.CurrencyId;
+            int totalSymbols = maxValue.CurrencyId - minValue.CurrencyId + 1;
             int min_limit = minValue.CurrencyId;
             int max_limit = maxValue.CurrencyId;
             _page = page - 1;
 
-            int result1 = (totalSymbols / _ip);
+            int result1 = ((totalSymbols + _ip - 1) / _ip);
             int _totalPage = result1;
 
             int begin_id = min_limit + (_page * _ip);
@@ -62,7 +63,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             this.Response.Headers.Add("end-id", end_id.ToString());
             this.Response.Headers.Add("total-pages", _totalPage.ToString());
             await Task.CompletedTask;
-            return Ok(new CurrencyApi() { items = results.ToArray(), total_count = results.Count });
+            return Ok(new CurrencyApi() { items = results.ToArray(), total_count = _context.Currencies.Count() });
         }
 
         // GET: api/Currencies/page
@@ -83,11 +84,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             var maxValue = _context.Currencies.OrderByDescending(x => x.CurrencyId).First();
             var minValue = _context.Currencies.OrderBy(x => x.CurrencyId).First();
 
-            int totalSymbols = maxValue.CurrencyId - minValue.CurrencyId;
+            int totalSymbols = maxValue.CurrencyId - minValue.CurrencyId + 1;
             int min_limit = minValue.CurrencyId;
             int max_limit = maxValue.CurrencyId;
             _page = value;
-            int result1 = (totalSymbols / _ip);
+            int result1 = ((totalSymbols + _ip - 1) / _ip);
             int _totalPage = result1;
 
             int begin_id = min_limit + (_page * _ip);
@@ -106,7 +107,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
         // POST: api/Currencies/page
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<Currency> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<Currency> values, [BindRequired] int value)
         {
             string hbeginid = this.Request.Headers["begin-id"].FirstOrDefault();
             int _beginid = -1;
@@ -141,7 +142,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 List<Currency> check = new List<Currency>();
                 foreach (Currency item in values)
                 {
-                    if (!refCurrencyName.Contains(item.CurrencyName) && !refCurrencyId.Contains(item.CurrencyId)) { refCurrencyName.Add(item.CurrencyName); refCurrencyId.Add(item.CurrencyId); check.Add(item); }
+                    if (!refCurrencyName.Contains(item.CurrencyName) && (item.CurrencyId == 0 || !refCurrencyId.Contains(item.CurrencyId))) { refCurrencyName.Add(item.CurrencyName); refCurrencyId.Add(item.CurrencyId); check.Add(item); }
                 }
 
                 if (check.Count > 0)

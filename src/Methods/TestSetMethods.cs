@@ -15,7 +15,7 @@ namespace DOTNET_projecty_api_2.Methods
         {
             bool tester = false,
                  testerinputs = false;
-            var inputs = Encoding.UTF8.GetString(DefaultSetFile).Split();
+            var inputs = Encoding.UTF8.GetString(DefaultSetFile).Split('\r', '\n');
             for (int i = 0; i < inputs.Length; i++)
             {
                 if (inputs[i].ToLower() == "[Tester]".ToLower())
@@ -31,7 +31,7 @@ namespace DOTNET_projecty_api_2.Methods
                     if (tester && !testerinputs)
                     {
                         opsettparams.Add(inputs[i].Split('=')[0], inputs[i].Split('=')[1]);
-                        if (inputs[i].EndsWith("Expert"))
+                        if (inputs[i].StartsWith("Expert="))
                         {
                             expertinfo = inputs[i];
                         }
@@ -48,7 +48,7 @@ namespace DOTNET_projecty_api_2.Methods
         {
             bool tester = false,
                  testerinputs = false;
-            var inputs = DefaultSetFile.Split();
+            var inputs = DefaultSetFile.Split('\r', '\n');
             for (int i = 0; i < inputs.Length; i++)
             {
                 if (inputs[i].ToLower() == "[Tester]".ToLower())
@@ -64,7 +64,7 @@ namespace DOTNET_projecty_api_2.Methods
                     if (tester && !testerinputs)
                     {
                         opsettparams.Add(inputs[i].Split('=')[0], inputs[i].Split('=')[1]);
-                        if (inputs[i].EndsWith("Expert"))
+                        if (inputs[i].StartsWith("Expert="))
                         {
                             expertinfo = inputs[i];
                         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace DOTNET_projecty_api_2.Methods
@@ -250,7 +251,7 @@ namespace DOTNET_projecty_api_2.Methods
             }
             set
             {
-                this.SetValue("RESULT_ROI", String.Format("{0,00:0.00}", value));
+                this.SetValue("RESULT_ROI", String.Format(CultureInfo.InvariantCulture, "{0,00:0.00}", value));
             }
         }
 
@@ -266,7 +267,7 @@ namespace DOTNET_projecty_api_2.Methods
             }
             set
             {
-                this.SetValue("RESULT_DD", String.Format("{0,00:0.00}", value));
+                this.SetValue("RESULT_DD", String.Format(CultureInfo.InvariantCulture, "{0,00:0.00}", value));
             }
         }
 
@@ -282,7 +283,7 @@ namespace DOTNET_projecty_api_2.Methods
         {
             if (this._valuepairs.Keys.Contains(key))
             {
-                return double.Parse(this._valuepairs[key]);
+                return double.Parse(this._valuepairs[key], CultureInfo.InvariantCulture);
             }
             else
             {

@@ -49,7 +49,7 @@ namespace DOTNET_projecty_api_2.Tests
         // An MT5 .set file as a terminal saves it.
         public const string SetFile = "[Tester]\r\nExpert=MyEA.ex5\r\nSymbol=EURUSD\r\nPeriod=H1\r\nOptimization=0\r\nModel=1\r\n"
             + "FromDate=2024.01.01\r\nToDate=2024.03.01\r\nForwardMode=0\r\nDeposit=10000\r\nCurrency=USD\r\nProfitInPips=0\r\n"
-            + "Leverage=100\r\nExecutionMode=0\r\nOptimizationCriterion=0\r\n[TesterInputs]\r\nLots=0.1||0.1||0.01||1||N\r\n"
+            + "Leverage=100\r\nExecutionMode=0\r\nOptimizationCriterion=0\r\n[TesterInputs]\r\nInpComment=My EA\r\nLots=0.1||0.1||0.01||1||N\r\n"
             + "StopLoss=50||10||5||100||Y\r\n";
 
         // A back-test result as a terminal posts it.

@@ -63,15 +63,19 @@ namespace DOTNET_projecty_api_2.Tests
         {
             await AddExpert("MyEA.ex5");
             await PostResult("MyEA", "EURUSD", Result);
+            // a second result for the same test, run on another account currency
+            await PostResult("MyEA", "EURUSD", Result + "Currency=EUR\r\n");
             Assert.Equal("0", await Text("/api/TesterControls/generate?passcode="));
             Assert.Equal("NotFound", await Text("/api/TesterControls/load"));
 
             Sql("UPDATE TestResults SET CreateAt = CreateAt - INTERVAL 2 DAY");
-            Assert.Equal("1", await Text("/api/TesterControls/generate?passcode="));
+            Assert.Equal("2", await Text("/api/TesterControls/generate?passcode="));
             Assert.Equal("1", await Text("/api/TesterControls/generate?passcode="));
 
+            // one control for the test, with the currency of the set file it keeps
             var control = (await Rows("TesterControls")).Single();
-            Assert.Equal("MyEA.ex5 EURUSD H1 60 USD 10000 100", string.Join(" ", new[] { "expert", "symbol", "period", "totalDay", "currency", "deposit", "leverage" }.Select(x => control[x])));
+            Assert.Contains("Currency=EUR", (string)control["testSetFile"]);
+            Assert.Equal("MyEA.ex5 EURUSD H1 60 EUR 10000 100", string.Join(" ", new[] { "expert", "symbol", "period", "totalDay", "currency", "deposit", "leverage" }.Select(x => control[x])));
             Assert.Contains("Lots=0.2||0.1||0.01||1||N", (string)control["testSetFile"]);
             Assert.Equal(1, (int)(await Json("/api/TesterControls/load"))["id"]);
         }
@@ -80,7 +84,12 @@ namespace DOTNET_projecty_api_2.Tests
         public async Task WrongPasscodeIsRefused()
         {
             await UploadParameters();
+            // with no pass code set, the database is not cleared
+            Assert.Equal("Wrong Passcode!", await Text("/api/Services/ClearDatabase/any"));
             Assert.Equal("VALUE_CREATED", await Setting("PASS_CODE", "secret"));
+            // a set pass code changes only for whoever gives it
+            Assert.Equal("Wrong Passcode!", await Setting("PASS_CODE", "other"));
+            Assert.Equal("VALUE_UPDATED", await Setting("PASS_CODE", "secret&passcode=secret"));
 
             Assert.Equal("-1", await Text("/api/TesterPrograms/generate?passcode=wrong"));
             Assert.Equal("-1", await Text("/api/OptimizerControls/generate?passcode=wrong"));

@@ -27,7 +27,8 @@ namespace DOTNET_projecty_api_2.Tests
             foreach (var name in Settings)
             {
                 Assert.Equal("VALUE_CREATED", await Setting(name, "5"));
-                Assert.Equal("VALUE_UPDATED", await Setting(name, "6"));
+                // the pass code changes only with the one it replaces
+                Assert.Equal("VALUE_UPDATED", await Setting(name, "6&passcode=5"));
                 Assert.Equal("6", Sql("SELECT Value FROM ValuePairs WHERE Name = @p0 AND terminalID = 'NULL'", name));
             }
             Assert.Equal("VALUE_CREATED", await (await PostJson("/api/Services/POST_BODY", "\"STAT_PROFIT=1\"")).Content.ReadAsStringAsync());
@@ -56,10 +57,6 @@ namespace DOTNET_projecty_api_2.Tests
             }
             await PostJson("/api/TestResults/page?value=0", "[" + Row(1, 2, 5, 40, 0) + "," + Row(2, 2, 5, 40, 10) + ","
                 + Row(3, 2, 5, 2, 0) + "," + Row(4, 2, 50, 40, 0) + "," + Row(5, 0.1, 5, 40, 0) + "]");
-            await Setting("RESULT_LIFE_DAY", "5");
-            await Setting("RESULT_MIN_REQUIRE_TRADE_PER_MONTH", "5");
-            await Setting("RESULT_MAX_REQUIRE_DRAWDOWN", "20");
-            await Setting("RESULT_MIN_REQUIRE_RETURN_PER_MONTH", "1");
             var cleaners = new[] { "ClearEmptyExpertName", "ClearExpiry", "ClearLowTrade", "ClearHighDD", "ClearLowReturn" };
             foreach (var name in Settings[16..])
             {
@@ -73,6 +70,16 @@ namespace DOTNET_projecty_api_2.Tests
             Assert.Equal(5L, Sql("SELECT COUNT(*) FROM TestResults"));
             Assert.Equal(2L, Sql("SELECT COUNT(*) FROM Experts"));
 
+            // with no life day and no drawdown limit set, their cleaners keep every result
+            Sql("UPDATE ValuePairs SET Last = Last - INTERVAL 2 HOUR");
+            await Get("/api/Services/ClearExpiry");
+            await Get("/api/Services/ClearHighDD");
+            Assert.Equal(5L, Sql("SELECT COUNT(*) FROM TestResults"));
+
+            await Setting("RESULT_LIFE_DAY", "5");
+            await Setting("RESULT_MIN_REQUIRE_TRADE_PER_MONTH", "5");
+            await Setting("RESULT_MAX_REQUIRE_DRAWDOWN", "20");
+            await Setting("RESULT_MIN_REQUIRE_RETURN_PER_MONTH", "1");
             Sql("UPDATE ValuePairs SET Last = Last - INTERVAL 2 HOUR");
             foreach (var cleaner in cleaners)
             {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -32,12 +33,12 @@ namespace DOTNET_projecty_api_2.Tests
             {
                 Assert.Equal("1.5 5.5 40 60", result["returnPerMonth"] + " " + result["drawDown"] + " " + result["trade"] + " " + result["testDay"]);
                 Assert.Contains("RESULT_ROI=1.50\r\nRESULT_DD=5.50", (string)result["result"]);
-                Assert.EndsWith("Lots=0.2\r\nStopLoss=50\r\n", (string)result["runSetfile"]);
+                Assert.EndsWith("InpComment=My EA\r\nLots=0.2\r\nStopLoss=50\r\n", (string)result["runSetfile"]);
             }
             // the expert's set file, with the posted symbol, period and inputs
             var setFile = (string)results[0]["testSetFile"];
             Assert.Contains("[Tester]\r\nExpert=MyEA.ex5\r\nSymbol=GBPUSD\r\nPeriod=M15\r\n", setFile);
-            Assert.EndsWith("[TesterInputs]\r\nLots=0.2||0.1||0.01||1||N\r\nStopLoss=50||10||5||100||Y\r\n", setFile);
+            Assert.EndsWith("[TesterInputs]\r\nInpComment=My EA\r\nLots=0.2||0.1||0.01||1||N\r\nStopLoss=50||10||5||100||Y\r\n", setFile);
             Assert.DoesNotContain("STAT_", setFile);
         }
 
@@ -46,8 +47,18 @@ namespace DOTNET_projecty_api_2.Tests
         {
             await AddExpert("MyEA.ex5");
 
-            await PostResult("MyEA", "EURUSD", "STAT_PROFIT=300\r\nSTAT_INITIAL_DEPOSIT=10000\r\nSTAT_EQUITYDD_PERCENT=5.5\r\n"
-                + "STAT_BALANCEDD_PERCENT=7.25\r\nSTAT_EQUITY_DDREL_PERCENT=6\r\nSTAT_BALANCE_DDREL_PERCENT=3\r\n");
+            // on a host whose numbers take a decimal comma, the terminal's decimal points read the same
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                await PostResult("MyEA", "EURUSD", "STAT_PROFIT=300\r\nSTAT_INITIAL_DEPOSIT=10000\r\nSTAT_EQUITYDD_PERCENT=5.5\r\n"
+                    + "STAT_BALANCEDD_PERCENT=7.25\r\nSTAT_EQUITY_DDREL_PERCENT=6\r\nSTAT_BALANCE_DDREL_PERCENT=3\r\n");
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
 
             var result = (await Rows("TestResults")).Single();
             Assert.Equal("0 7.25", result["returnPerMonth"] + " " + result["drawDown"]);
@@ -112,6 +123,10 @@ namespace DOTNET_projecty_api_2.Tests
 
             var symbols = await Send(HttpMethod.Post, "/api/Values2/AllSymbols", "name=EURUSD,name=GBPUSD,EURJPY", "text/plain", "terminalID: T1");
             Assert.Equal("2", await symbols.Content.ReadAsStringAsync());
+            Assert.Equal("EURUSD,GBPUSD", await Text("/api/Values2/AllSymbols", "terminalID: T1"));
+            // a download request holds the list back once
+            await Send(HttpMethod.Post, "/api/Services/REQUEST_DOWNLOAD_ALLSYMBOLS?terminalID=T1&value=true");
+            Assert.Equal("EMPTY_RESULT", await Text("/api/Values2/AllSymbols", "terminalID: T1"));
             Assert.Equal("EURUSD,GBPUSD", await Text("/api/Values2/AllSymbols", "terminalID: T1"));
 
             Assert.Equal("VALUE_CREATED", await Text("/api/Values2/TerminalRequest/SHUTDOWN", "terminalID: T1"));

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Data;
@@ -41,17 +42,17 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 				Response.Headers.Add("end-id", 0.ToString());
 				Response.Headers.Add("total-pages", 0.ToString());
 				List<Leverage> empty = new List<Leverage>();
-				return Ok(empty);
+				return Ok(new LeverageApi() { items = empty.ToArray(), total_count = 0 });
 			}
 
 			int indexMax = _context.Leverages.OrderByDescending(x => x.LeverageId).First().LeverageId;
 			int indexMin = _context.Leverages.OrderBy(x => x.LeverageId).First().LeverageId;
-			int range = indexMax - indexMin;
+			int range = indexMax - indexMin + 1;
 			val = indexMin;
 			int maxs = indexMax;
 
 			val = page - 1;
-			int totalPage = range / size;
+			int totalPage = (range + size - 1) / size;
 			int indexBegin = indexMin + (size * val);
 			int indexEnd = indexBegin + size;
 			List<Leverage> results = await _context.Leverages.Where(x => x.LeverageId >= indexBegin && x.LeverageId < indexEnd).ToListAsync();
@@ -60,7 +61,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 			Response.Headers.Add("total-pages", totalPage.ToString());
 			await Task.CompletedTask;
 			#endregion
-			LeverageApi result = new LeverageApi() { items = results.ToArray(), total_count = results.Count };
+			LeverageApi result = new LeverageApi() { items = results.ToArray(), total_count = _context.Leverages.Count() };
 			return Ok(result);
 		}
 
@@ -89,12 +90,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
 			int indexMax = _context.Leverages.OrderByDescending(x => x.LeverageId).First().LeverageId;
 			int indexMin = _context.Leverages.OrderBy(x => x.LeverageId).First().LeverageId;
-			int range = indexMax - indexMin;
+			int range = indexMax - indexMin + 1;
 			int minimum = indexMin;
 			int maxs = indexMax;
 
 			pageValue = value;
-			int totalPage = range / size;
+			int totalPage = (range + size - 1) / size;
 			int indexBegin = minimum + (pageValue * size);
 			int indexEnd = indexBegin + size;
 			List<Leverage> results = await _context.Leverages.Where(x => x.LeverageId >= indexBegin && x.LeverageId < indexEnd).ToListAsync();
@@ -108,7 +109,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 		}
 
 		[HttpPost("page")]
-		public async Task<IActionResult> SetPage([FromBody] List<Leverage> values, int value)
+		public async Task<IActionResult> SetPage([FromBody] List<Leverage> values, [BindRequired] int value)
 		{
 			#region request-heaader
 			string[] q1 = Request.Headers["begin-id"];
@@ -144,7 +145,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 				List<Leverage> list = new List<Leverage>();
 				foreach (Leverage l in values)
 				{
-					if (!names.Contains(l.LeverageName) && !ids.Contains(l.LeverageId))
+					if (!names.Contains(l.LeverageName) && (l.LeverageId == 0 || !ids.Contains(l.LeverageId)))
 					{
 						names.Add(l.LeverageName);
 						ids.Add(l.LeverageId);

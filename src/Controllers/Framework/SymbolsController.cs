@@ -1,6 +1,7 @@
 using DOTNET_projecty_api_2.DataContexts;
 using DOTNET_projecty_api_2.Models.Parameters;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Data;
@@ -45,15 +46,15 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 Response.Headers.Add("begin-id", 0.ToString());
                 Response.Headers.Add("end-id", 0.ToString());
                 Response.Headers.Add("total-pages", 0.ToString());
-                return Ok(new List<Symbol>());
+                return Ok(new SymbolApi() { items = new Symbol[0], total_count = 0 });
             }
             Symbol max = _context.Symbols.OrderByDescending(x => x.SymbolId).First();
             Symbol min = _context.Symbols.OrderBy(x => x.SymbolId).First();
-            int maxValue = max.SymbolId - min.SymbolId;
+            int maxValue = max.SymbolId - min.SymbolId + 1;
             int beginValue = min.SymbolId;
             int endValue = max.SymbolId;
             value = page - 1;
-            int _totalPage = maxValue / sizeValue;
+            int _totalPage = (maxValue + sizeValue - 1) / sizeValue;
             int begin_id = beginValue + (value * sizeValue);
             int end_id = begin_id + sizeValue;
             List<Symbol> results = await _context.Symbols.Where(x => x.SymbolId >= begin_id && x.SymbolId < end_id).ToListAsync();
@@ -64,7 +65,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(new SymbolApi
             {
                 items = results.ToArray(),
-                total_count = results.Count
+                total_count = _context.Symbols.Count()
             });
         }
 
@@ -94,11 +95,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             }
             Symbol max = _context.Symbols.OrderByDescending(x => x.SymbolId).First();
             Symbol min = _context.Symbols.OrderBy(x => x.SymbolId).First();
-            int maxValue = max.SymbolId - min.SymbolId;
+            int maxValue = max.SymbolId - min.SymbolId + 1;
             int beginValue = min.SymbolId;
             int endValue = max.SymbolId;
             value = temp;
-            int _totalPage = maxValue / sizeValue;
+            int _totalPage = (maxValue + sizeValue - 1) / sizeValue;
             int begin_id = beginValue + (value * sizeValue);
             int end_id = begin_id + sizeValue;
             List<Symbol> results = await _context.Symbols.Where(x => x.SymbolId >= begin_id && x.SymbolId < end_id).ToListAsync();
@@ -112,7 +113,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         #endregion
 
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<Symbol> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<Symbol> values, [BindRequired] int value)
         {
             int val;
             string item1 = Request.Headers["begin-id"].FirstOrDefault(); 
@@ -154,7 +155,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
                 foreach (Symbol item in values)
                 {
-                    if(!names.Contains(item.SymbolName) && !ids.Contains(item.SymbolId))
+                    if(!names.Contains(item.SymbolName) && (item.SymbolId == 0 || !ids.Contains(item.SymbolId)))
                     {
                         names.Add(item.SymbolName);
                         ids.Add(item.SymbolId);

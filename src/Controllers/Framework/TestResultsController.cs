@@ -1,6 +1,7 @@
 using System;
 using DOTNET_projecty_api_2.DataContexts;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.StaticFiles;
@@ -57,19 +58,19 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 Response.Headers.Add("end-id", 0.ToString());
                 Response.Headers.Add("total-pages", 0.ToString());
 
-                return Ok(new List<TestResult>());
+                return Ok(new TestResultApi() { items = new TestResult[0], total_count = 0 });
             }
             // Calculate range of all test results
             var _getMaxId = _context.TestResults.OrderByDescending(x => x.ID).First();
             var _getMinId = _context.TestResults.OrderBy(x => x.ID).First();
 
-            int _range = _getMaxId.ID - _getMinId.ID;
+            int _range = _getMaxId.ID - _getMinId.ID + 1;
             int _minRange = _getMinId.ID;
             int _maxRange = _getMaxId.ID;
 
             // Redefine page 
             _pageNow = page - 1;
-            int _totalPage = _range / _pageSize;
+            int _totalPage = (_range + _pageSize - 1) / _pageSize;
 
 
             // Calculate page value
@@ -91,7 +92,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(new TestResultApi
             {
                 items = results.ToArray(),
-                total_count = results.Count
+                total_count = _context.TestResults.Count()
             });
         }
 
@@ -130,13 +131,13 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             var _getMaxId = _context.TestResults.OrderByDescending(x => x.ID).First();
             var _getMinId = _context.TestResults.OrderBy(x => x.ID).First();
 
-            int _range = _getMaxId.ID - _getMinId.ID;
+            int _range = _getMaxId.ID - _getMinId.ID + 1;
             int _minRange = _getMinId.ID;
             int _maxRange = _getMaxId.ID;
 
             // Redefine page
             _pageNow = value;
-            int _totalPage = _range / _pageSize;
+            int _totalPage = (_range + _pageSize - 1) / _pageSize;
 
             // Calculate page value
             int begin_id = _minRange + (_pageNow * _pageSize);
@@ -158,7 +159,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         }
 
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<TestResult> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<TestResult> values, [BindRequired] int value)
         {
             string STR_begin_id = Request.Headers["begin-id"].FirstOrDefault();
             string STR_end_id = Request.Headers["end-id"].FirstOrDefault();
@@ -207,7 +208,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 foreach (var i in values)
                 {
                     // Validate diff
-                    if (!getTestResults_id.Contains(i.ID))
+                    if (i.ID == 0 || !getTestResults_id.Contains(i.ID))
                     {
                         getTestResults_id.Add(i.ID);
                         products_diff.Add(i);

@@ -51,12 +51,15 @@ namespace DOTNET_projecty_api_2.Controllers
         }
 
         [HttpPost("PASS_CODE")]
-        public async Task<IActionResult> Set_Passcode(string value)
+        public async Task<IActionResult> Set_Passcode(string value, string passcode)
         {
             if (string.IsNullOrEmpty(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
+            var passCode = _context.ValuePairs.FirstOrDefault(x => x.terminalID == "NULL" && x.Name == "PASS_CODE");
+            if (passCode != null && passcode != passCode.Value)
+                return Ok("Wrong Passcode!");
             string back = await Set_TerminalID(
                 Enum_API_VARIABLE.PASS_CODE.ToString(),
                 "",
@@ -368,7 +371,7 @@ namespace DOTNET_projecty_api_2.Controllers
             if (_context.ValuePairs.Any(x => x.terminalID == terminalID.ToString().ToUpper() && x.Name == variable.ToString().ToUpper()))
             {
                 var item = _context.ValuePairs.Where(x => x.terminalID == terminalID.ToString().ToUpper() && x.Name == variable.ToString().ToUpper()).First();
-                double.TryParse(item.Value, out outDouble);
+                if (!double.TryParse(item.Value, out outDouble)) return false;
                 var res = item.Last.AddHours(outDouble) <= System.DateTime.Now;
                 if (res is true) await Set_TerminalID(variable.ToString().ToUpper(), terminalID.ToString().ToUpper(), outDouble.ToString());
                 return res;
@@ -423,6 +426,10 @@ namespace DOTNET_projecty_api_2.Controllers
                 {
                     return Ok("Wrong Passcode!");
                 }
+            }
+            else
+            {
+                return Ok("Wrong Passcode!");
             }
             string message = string.Empty;
             try
@@ -503,6 +510,7 @@ namespace DOTNET_projecty_api_2.Controllers
             {
                 #region Test Result Expiry
                 var RESULT_LIFE_DAY = GetDouble("", Enum_TRADING_POLICY.RESULT_LIFE_DAY.ToString()).Result;
+                if (RESULT_LIFE_DAY <= 0) return;
                 try
                 {
                     var results = _context.TestResults.Where(x => x.CreateAt.AddDays(RESULT_LIFE_DAY) < System.DateTime.Now).ToList();
@@ -553,6 +561,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 #region Result High Drawdown
 
                 var RESULT_MAX_REQUIRE_DRAWDOWN = GetDouble("", Enum_TRADING_POLICY.RESULT_MAX_REQUIRE_DRAWDOWN.ToString()).Result;
+                if (RESULT_MAX_REQUIRE_DRAWDOWN <= 0) return;
                 try
                 {
                     var results = _context.TestResults.Where(x =>

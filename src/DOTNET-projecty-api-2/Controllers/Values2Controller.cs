@@ -83,7 +83,7 @@ namespace DOTNET_projecty_api_2.Controllers
                         return Ok(response_string);
                     }
                 }
-                return Ok(Enum_API_MESSAGE.EMPTY_RESULT);
+                return Ok(Enum_API_MESSAGE.EMPTY_RESULT.ToString());
             }
             catch(Exception ex)
             {
@@ -261,6 +261,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     if(result.ToString().ToUpper() == true.ToString().ToUpper())
                     {
                         _context.ValuePairs.FindAsync(id).Result.Value = "false";
+                        await _context.SaveChangesAsync();
                     }
                     
                     return result;
@@ -366,7 +367,7 @@ namespace DOTNET_projecty_api_2.Controllers
             //PARSE DATETIME
             
             var culture = CultureInfo.InvariantCulture;
-            DateTime timelocal = default(DateTime);
+            DateTime timelocal = DateTime.Now;
             try{
                 timelocal = DateTime.ParseExact(
                     _timelocal,
@@ -571,7 +572,7 @@ namespace DOTNET_projecty_api_2.Controllers
             var symbol = (string) request_headers["Symbol"];
 
             var period = (string) request_headers["Period"];
-            period = period.Replace("PERIOD_","");
+            period = period?.Replace("PERIOD_","");
 
             var terminalPasName = (string) request_headers["Host"];
             var terminalID = (string) request_headers["terminalID"];
@@ -773,7 +774,7 @@ namespace DOTNET_projecty_api_2.Controllers
             var symbol = (string) request_headers["Symbol"];
 
             var period = (string) request_headers["Period"];
-            period = period.Replace("PERIOD_","");
+            period = period?.Replace("PERIOD_","");
 
             var terminalPasName = (string) request_headers["Host"];
             var terminalID = (string) request_headers["terminalID"];

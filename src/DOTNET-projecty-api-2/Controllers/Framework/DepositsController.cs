@@ -1,6 +1,7 @@
 using DOTNET_projecty_api_2.DataContexts;
 using DOTNET_projecty_api_2.Models.Parameters;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -34,16 +35,16 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 Response.Headers.Add("begin-id", 0.ToString());
                 Response.Headers.Add("end-id", 0.ToString());
                 Response.Headers.Add("total-pages", 0.ToString());
-                return Ok(new List<Deposit>());
+                return Ok(new DepositApi() { items = new Deposit[0], total_count = 0 });
             }
             var maxItem = _context.Deposits.OrderByDescending(x => x.DepositId).First();
             var minItem = _context.Deposits.OrderBy(x => x.DepositId).First();
             int maxDepositId = maxItem.DepositId;
             int minDepositId = minItem.DepositId;
-            int total = maxDepositId - minDepositId;
+            int total = maxDepositId - minDepositId + 1;
             int min_id = minDepositId;
             limit = page - 1;
-            int _totalPage = total / pageSize;
+            int _totalPage = (total + pageSize - 1) / pageSize;
             int begin_id = min_id + limit * pageSize;
             int end_id = begin_id + pageSize;
 
@@ -52,7 +53,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             Response.Headers.Add("end-id", end_id.ToString());
             Response.Headers.Add("total-pages", _totalPage.ToString());
             await Task.CompletedTask;
-            return Ok(new DepositApi { items = results.ToArray(), total_count = results.Count });
+            return Ok(new DepositApi { items = results.ToArray(), total_count = _context.Deposits.Count() });
         }
         [HttpGet("page")]
         public async Task<IActionResult> GetPage(int value)
@@ -75,10 +76,10 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             var minItem = _context.Deposits.OrderBy(x => x.DepositId).First();
             int maxDepositId = maxItem.DepositId;
             int minDepositId = minItem.DepositId;
-            int total = maxDepositId - minDepositId;
+            int total = maxDepositId - minDepositId + 1;
             int min_id = minDepositId;
             limit = value;
-            int _totalPage = total / pageSize;
+            int _totalPage = (total + pageSize - 1) / pageSize;
             int begin_id = min_id + limit * pageSize;
             int end_id = begin_id + pageSize;
 
@@ -91,7 +92,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         }
 
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<Deposit> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<Deposit> values, [BindRequired] int value)
         {
             if (value == 0)
                 ResetDatabase();
@@ -109,7 +110,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 }
                 List<Deposit> add = new List<Deposit>();
                 foreach (var item in values)
-                    if (!(names.Contains(item.DepositName) || ids.Contains(item.DepositId)))
+                    if (!(names.Contains(item.DepositName) || (item.DepositId != 0 && ids.Contains(item.DepositId))))
                     {
                         names.Add(item.DepositName);
                         ids.Add(item.DepositId);

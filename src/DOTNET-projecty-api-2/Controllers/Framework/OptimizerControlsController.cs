@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -46,17 +47,17 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 this.Response.Headers.Add("begin-id", 0.ToString());
                 this.Response.Headers.Add("end-id", 0.ToString());
                 this.Response.Headers.Add("total-pages", 0.ToString());
-                return Ok(new List<OptimizerControl>());
+                return Ok(new OptimizerControlApi() { items = new OptimizerControl[0], total_count = 0 });
             }
 
             var max = _context.OptimizerControls.OrderByDescending(x => x.Id).First();
             var min = _context.OptimizerControls.OrderBy(x => x.Id).First();
-            int totalCount = max.Id - min.Id;
+            int totalCount = max.Id - min.Id + 1;
             int begin_id = min.Id;
             int end_id = max.Id;
 
             pageNumber = page - 1;
-            int _totalPage = totalCount / page_size;
+            int _totalPage = (totalCount + page_size - 1) / page_size;
 
             int begin = begin_id + (pageNumber * page_size);
             int end = begin + page_size;
@@ -71,7 +72,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(new OptimizerControlApi()
             {
                 items = results.ToArray(),
-                total_count = results.Count
+                total_count = _context.OptimizerControls.Count()
             });
         }
         [HttpGet("page")]
@@ -97,12 +98,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
             var max = _context.OptimizerControls.OrderByDescending(x => x.Id).First();
             var min = _context.OptimizerControls.OrderBy(x => x.Id).First();
-            int totalCount = max.Id - min.Id;
+            int totalCount = max.Id - min.Id + 1;
             int begin_id = min.Id;
             int end_id = max.Id;
 
             pageNumber = value;
-            int _totalPage = totalCount / page_size;
+            int _totalPage = (totalCount + page_size - 1) / page_size;
 
             int begin = begin_id + (pageNumber * page_size);
             int end = begin + page_size;
@@ -117,7 +118,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(results);
         }
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<OptimizerControl> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<OptimizerControl> values, [BindRequired] int value)
         {
             string str1 = this.Request.Headers["begin-id"].FirstOrDefault();
             string str2 = this.Request.Headers["end-id"].FirstOrDefault();
@@ -150,7 +151,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 List<OptimizerControl> list1 = new List<OptimizerControl>();
                 foreach (OptimizerControl control in values)
                 {
-                    if (!list0.Contains(control.Id))
+                    if (control.Id == 0 || !list0.Contains(control.Id))
                     {
                         list0.Add(control.Id);
                         list1.Add(control);
@@ -187,7 +188,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             if (_context.ValuePairs.Any(x => x.terminalID == "NULL" && x.Name == "RESULTS_EXPIRED_DAY"))
             {
                 DOTNET_projecty_api_2.Models.Tradings.ValuePair valuePair = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "RESULTS_EXPIRED_DAY").First();
-                double.TryParse(valuePair.Value, out waitday);
+                if (!double.TryParse(valuePair.Value, out waitday)) waitday = 1.0;
             }
             OptimizerControl optimizerControl = await _context.OptimizerControls
                 .Where(x => x.LastTest.AddDays(waitday) < DateTime.Now)

@@ -4,6 +4,7 @@ using DOTNET_projecty_api_2.Models.TesterResults;
 using DOTNET_projecty_api_2.Models.Tradings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using MySqlConnector;
 using System;
@@ -46,15 +47,15 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 this.Response.Headers.Add("begin-id", 0.ToString());
                 this.Response.Headers.Add("end-id", 0.ToString());
                 this.Response.Headers.Add("total-pages", 0.ToString());
-                return Ok(new List<TesterControl>());
+                return Ok(new TesterControlApi() { items = new TesterControl[0], total_count = 0 });
             }
 
             var maxId = _context.TesterControls.OrderByDescending(x => x.Id).First();
             var minId = _context.TesterControls.OrderBy(x => x.Id).First();
-            int totalId = maxId.Id - minId.Id;
+            int totalId = maxId.Id - minId.Id + 1;
             int min_id = minId.Id;
             _currentPage = page - 1;
-            int _totalPage = totalId / _pageSize;
+            int _totalPage = (totalId + _pageSize - 1) / _pageSize;
             int begin_id = min_id + _currentPage * _pageSize;
             int end_id = begin_id + _pageSize;
             List<TesterControl> results = await _context.TesterControls.Where(x => x.Id >= begin_id && x.Id < end_id).ToListAsync();
@@ -67,7 +68,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(new TesterControlApi()
             {
                 items = results.ToArray(),
-                total_count = results.Count
+                total_count = _context.TesterControls.Count()
             });
         }
 
@@ -97,10 +98,10 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             }
             var maxId = _context.TesterControls.OrderByDescending(x => x.Id).First();
             var minId = _context.TesterControls.OrderBy(x => x.Id).First();
-            int totalId = maxId.Id - minId.Id;
+            int totalId = maxId.Id - minId.Id + 1;
             int min_id = minId.Id;
             _currentPage = value;
-            int _totalPage = totalId / _pageSize;
+            int _totalPage = (totalId + _pageSize - 1) / _pageSize;
             int begin_id = min_id + _currentPage * _pageSize;
             int end_id = begin_id + _pageSize;
             List<TesterControl> results = await _context.TesterControls.Where(x => x.Id >= begin_id && x.Id < end_id).ToListAsync();
@@ -114,7 +115,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         }
 
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<TesterControl> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<TesterControl> values, [BindRequired] int value)
         {
             if (value == 0)
             {
@@ -134,7 +135,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 List<TesterControl> data = new List<TesterControl>();
                 foreach (TesterControl item in values)
                 {
-                    if (!existId.Contains(item.Id))
+                    if (item.Id == 0 || !existId.Contains(item.Id))
                     {
                         existId.Add(item.Id);
                         data.Add(item);
@@ -172,7 +173,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             if (_context.ValuePairs.Any(x => x.terminalID == "NULL" && x.Name == "RESULTS_EXPIRED_DAY"))
             {
                 var val = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "RESULTS_EXPIRED_DAY").First();
-                double.TryParse(val.Value, out waitday);
+                if (!double.TryParse(val.Value, out waitday)) waitday = 1;
             }
 
             TesterControl model = await _context.TesterControls.Where(x => x.LastTest.AddDays(waitday) < DateTime.Now).FirstOrDefaultAsync();
@@ -197,11 +198,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 }
             }
 
+            int ret = 0;
             double waitday = 1;
             if (_context.ValuePairs.Any(x => x.terminalID == "NULL" && x.Name == "RESULTS_EXPIRED_DAY"))
             {
                 ValuePair val = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "RESULTS_EXPIRED_DAY").First();
-                double.TryParse(val.Value, out waitday);
+                if (!double.TryParse(val.Value, out waitday)) waitday = 1;
             }
 
             if (_context.TestResults.Any(x => x.CreateAt.AddDays(waitday) < DateTime.Now))
@@ -220,7 +222,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                         model.Period = item.Period;
                         model.TotalDay = ((int)item.TestDay).ToString();
 
-                        TestSetMethods setModel = new TestSetMethods(model.TestSetFile);
+                        TestSetMethods setModel = new TestSetMethods(item.TestSetFile);
                         model.Currency = setModel.Currency;
                         model.Deposit = setModel.Deposit;
                         model.Leverage = setModel.Leverage;
@@ -243,11 +245,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                         model.LastTest = DateTime.MinValue;
                         model.Id = 0;
                         _context.TesterControls.Add(model);
+                        ret += await _context.SaveChangesAsync();
                     }
                 }
             }
 
-            int ret = await _context.SaveChangesAsync();
+            ret += await _context.SaveChangesAsync();
             return Ok(ret);
         }
 

@@ -8,6 +8,7 @@ using DOTNET_projecty_api_2.Models.Parameters;
 using DOTNET_projecty_api_2.Models.TesterResults;
 using DOTNET_projecty_api_2.Models.Tradings;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 
 namespace DOTNET_projecty_api_2.Controllers.Framework
@@ -52,17 +53,17 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 Response.Headers.Add("total-pages", 0.ToString());
                 // ----------------------------------------
 
-                return Ok(new List<TesterProgram>());
+                return Ok(new TesterProgramApi() { items = new TesterProgram[0], total_count = 0 });
             }
             #region GetTotalPage
             // ----------------------------------------
             TesterProgram _last = _context.TesterPrograms.OrderByDescending(x => x.ProgramId).First();
             TesterProgram _frist = _context.TesterPrograms.OrderBy(x => x.ProgramId).First();
-            int _sp = _last.ProgramId - _frist.ProgramId;
+            int _sp = _last.ProgramId - _frist.ProgramId + 1;
             int _min = _frist.ProgramId;
             int _max = _last.ProgramId;
             _bg = page - 1;
-            int _totalPage = _sp / _pZize;
+            int _totalPage = (_sp + _pZize - 1) / _pZize;
             int begin_id = _min + (_bg * _pZize);
             int end_id = begin_id + _pZize;
             // ----------------------------------------
@@ -81,7 +82,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(new TesterProgramApi()
             {
                 items = results.ToArray(),
-                total_count = results.Count
+                total_count = _context.TesterPrograms.Count()
             });
             #endregion
         }
@@ -118,11 +119,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             // ----------------------------------------
             TesterProgram _last = _context.TesterPrograms.OrderByDescending(x => x.ProgramId).First();
             TesterProgram _frist = _context.TesterPrograms.OrderBy(x => x.ProgramId).First();
-            int _sp = _last.ProgramId - _frist.ProgramId;
+            int _sp = _last.ProgramId - _frist.ProgramId + 1;
             int _min = _frist.ProgramId;
             int _max = _last.ProgramId;
             _bg = value;
-            int _totalPage = _sp / _pZize;
+            int _totalPage = (_sp + _pZize - 1) / _pZize;
             int begin_id = _min + (_bg * _pZize);
             int end_id = begin_id + _pZize;
             // ----------------------------------------
@@ -148,7 +149,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         // This route url : /api/TesterPrograms/page?value=0
         // -------------------------------------
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<TesterProgram> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<TesterProgram> values, [BindRequired] int value)
         {
             var _b_id = Request.Headers["begin-id"].FirstOrDefault();
             var _e_id = Request.Headers["end-id"].FirstOrDefault();
@@ -179,7 +180,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 List<TesterProgram> _lst = new List<TesterProgram>();
                 foreach (var item in values)
                 {
-                    if (!_lid.Contains(item.ProgramId))
+                    if (item.ProgramId == 0 || !_lid.Contains(item.ProgramId))
                     {
                         _lid.Add(item.ProgramId);
                         _lst.Add(item);
@@ -358,7 +359,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 res = res + item + ",";
             }
             res = res + "$$";
-            return res.Replace(",$$", "");
+            return res.Replace(",$$", "").Replace("$$", "");
         }
         #endregion
     }

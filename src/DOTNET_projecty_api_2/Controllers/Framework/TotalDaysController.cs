@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using DOTNET_projecty_api_2.DataContexts;
 using DOTNET_projecty_api_2.Models.Parameters;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 
 namespace DOTNET_projecty_api_2.Controllers.Framework
@@ -39,19 +40,19 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 Response.Headers.Add("end-id", (0).ToString());
                 Response.Headers.Add("total-pages", (0).ToString());
 
-                return Ok(new List<TotalDay>());
+                return Ok(new TotalDayApi() { items = new TotalDay[0], total_count = 0 });
             }
 
             TotalDay _last = _context.TotalDays.OrderByDescending(x => x.TotalDayId).First();
             TotalDay _first = _context.TotalDays.OrderBy(x => x.TotalDayId).First();
 
-            int _count = _last.TotalDayId - _first.TotalDayId;
+            int _count = _last.TotalDayId - _first.TotalDayId + 1;
             int _start = _first.TotalDayId;
             int _finish = _last.TotalDayId;
 
             pageNum = page - 1;
 
-            int _totalPage = (_count / paging1);
+            int _totalPage = ((_count + paging1 - 1) / paging1);
             int begin_id = _start + (pageNum * paging1);
             int end_id = begin_id + paging1;
 
@@ -65,7 +66,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(new TotalDayApi()
             {
                 items = results.ToArray(),
-                total_count = results.Count,
+                total_count = _context.TotalDays.Count(),
             });
         }
 
@@ -93,13 +94,13 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             TotalDay _last = _context.TotalDays.OrderByDescending(x => x.TotalDayId).First();
             TotalDay _first = _context.TotalDays.OrderBy(x => x.TotalDayId).First();
 
-            int _count = _last.TotalDayId - _first.TotalDayId;
+            int _count = _last.TotalDayId - _first.TotalDayId + 1;
             int _start = _first.TotalDayId;
             int _finish = _last.TotalDayId;
 
             pageNum = value;
 
-            int _totalPage = (_count / paging1);
+            int _totalPage = ((_count + paging1 - 1) / paging1);
             int begin_id = _start + (pageNum * paging1);
             int end_id = begin_id + paging1;
 
@@ -114,7 +115,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         }
 
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<TotalDay> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<TotalDay> values, [BindRequired] int value)
         {
             string begin_id = Request.Headers["begin-id"].FirstOrDefault();
             string end_id = Request.Headers["end-id"].FirstOrDefault();
@@ -152,7 +153,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
                 foreach (TotalDay value_a in values)
                 {
-                    if (!keys.Contains(value_a.TotalDayName) && (!ids.Contains(value_a.TotalDayId)))
+                    if (!keys.Contains(value_a.TotalDayName) && (value_a.TotalDayId == 0 || !ids.Contains(value_a.TotalDayId)))
                     {
                         keys.Add(value_a.TotalDayName);
                         ids.Add(value_a.TotalDayId);

@@ -1,6 +1,7 @@
 using DOTNET_projecty_api_2.DataContexts;
 using DOTNET_projecty_api_2.Models.Parameters;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -44,17 +45,17 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 Response.Headers.Add("begin-id", 0.ToString());
                 Response.Headers.Add("end-id", 0.ToString());
                 Response.Headers.Add("total-pages", 0.ToString());
-                return Ok(new List<Period>());
+                return Ok(new PeriodApi() { items = new Period[0], total_count = 0 });
             }
 
             Period period_last = _context.Periods.OrderByDescending(x => x.PeriodId).First();
             Period period_first = _context.Periods.OrderBy(x => x.PeriodId).First();
-            int max_id_count = period_last.PeriodId - period_first.PeriodId;
+            int max_id_count = period_last.PeriodId - period_first.PeriodId + 1;
             int min_id = period_first.PeriodId;
             int max_id = period_last.PeriodId;
 
             var page_new = page - 1;
-            int _totalPage = max_id_count / page_size;
+            int _totalPage = (max_id_count + page_size - 1) / page_size;
             int begin_id = min_id + (page_new) * page_size;
             int end_id = begin_id + page_size;
 
@@ -66,7 +67,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             Response.Headers.Add("total-pages", _totalPage.ToString());
             await Task.CompletedTask;
 
-            return this.Ok(new PeriodApi() { items = results.ToArray(), total_count = results.Count });
+            return this.Ok(new PeriodApi() { items = results.ToArray(), total_count = _context.Periods.Count() });
         }
         [HttpGet("page")]
         public async Task<IActionResult> GetPage(int value)
@@ -94,12 +95,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
             Period period_last = _context.Periods.OrderByDescending(x => x.PeriodId).First();
             Period period_first = _context.Periods.OrderBy(x => x.PeriodId).First();
-            int max_id_count = period_last.PeriodId - period_first.PeriodId;
+            int max_id_count = period_last.PeriodId - period_first.PeriodId + 1;
             int min_id = period_first.PeriodId;
             int max_id = period_last.PeriodId;
 
             page = value;
-            int _totalPage = max_id_count / page_size;
+            int _totalPage = (max_id_count + page_size - 1) / page_size;
             int begin_id = min_id + (page) * page_size;
             int end_id = begin_id + page_size;
 
@@ -114,7 +115,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return this.Ok(results);
         }
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody]List<Period> values, int value)
+        public async Task<IActionResult> SetPage([FromBody]List<Period> values, [BindRequired] int value)
         {
             int min_id = 0;
             int max_id = 0;
@@ -160,7 +161,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 List<Period> inList = new List<Period>();
                 foreach (Period item in values)
                 {
-                    if (!charList.Contains(item.PeriodName) && !intList.Contains(item.PeriodId))
+                    if (!charList.Contains(item.PeriodName) && (item.PeriodId == 0 || !intList.Contains(item.PeriodId)))
                     {
                         charList.Add(item.PeriodName);
                         intList.Add(item.PeriodId);

@@ -11,6 +11,7 @@ using DOTNET_projecty_api_2.Models.TesterResults;
 using DOTNET_projecty_api_2.Models.Tradings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 
 namespace DOTNET_projecty_api_2.Controllers.Framework
@@ -52,15 +53,15 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 Response.Headers.Add("begin-id", 0.ToString());
                 Response.Headers.Add("end-id", 0.ToString());
                 Response.Headers.Add("total-pages", 0.ToString());
-                return Ok(new List<TradingParameter>());
+                return Ok(new TradingParameterApi() { items = new TradingParameter[0], total_count = 0 });
             }
 
             var id_max = _context.TradingParameters.OrderByDescending(x => x.ID).FirstOrDefault();
             var id_min = _context.TradingParameters.OrderBy(x => x.ID).FirstOrDefault();
             var min = id_min.ID;
             var max = id_max.ID;
-            var between = max - min;
-            var _totalPage = between / page_size;
+            var between = max - min + 1;
+            var _totalPage = (between + page_size - 1) / page_size;
 
             current_page = page - 1;
             int begin_id = min + current_page * page_size;
@@ -78,7 +79,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             return Ok(new TradingParameterApi
             {
                 items = results.ToArray(),
-                total_count = results.Count
+                total_count = _context.TradingParameters.Count()
             });
         }
 
@@ -115,8 +116,8 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             var id_min = _context.TradingParameters.OrderBy(x => x.ID).FirstOrDefault();
             var min = id_min.ID;
             var max = id_max.ID;
-            var between = max - min;
-            var _totalPage = between / page_size;
+            var between = max - min + 1;
+            var _totalPage = (between + page_size - 1) / page_size;
 
             current_page = value;
             int begin_id = min + current_page * page_size;
@@ -136,7 +137,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
         #region 設置UploadValuePair
         [HttpPost("page")]
-        public async Task<IActionResult> SetPage([FromBody] List<TradingParameter> values, int value)
+        public async Task<IActionResult> SetPage([FromBody] List<TradingParameter> values, [BindRequired] int value)
         {
             var i_beginid_raw = Request.Headers["begin-id"].FirstOrDefault();
             var i_endid_raw = Request.Headers["end-id"].FirstOrDefault();
@@ -183,7 +184,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 var listvalues = new List<TradingParameter>();
                 foreach (var v in values)
                 {
-                    if (!listkey.Contains(v.ID))
+                    if (v.ID == 0 || !listkey.Contains(v.ID))
                     {
                         listkey.Add(v.ID);
                         listvalues.Add(v);
@@ -277,7 +278,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             }
 
             var culture = System.Globalization.CultureInfo.InvariantCulture;
-            var destinationDate = new DateTime();
+            var destinationDate = DateTime.Now;
 
             try
             {
