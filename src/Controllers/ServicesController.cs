@@ -42,7 +42,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_API_VARIABLE.VERSION.ToString(),
                 "",
                 value
@@ -60,7 +60,7 @@ namespace DOTNET_projecty_api_2.Controllers
             var passCode = _context.ValuePairs.FirstOrDefault(x => x.terminalID == "NULL" && x.Name == "PASS_CODE");
             if (passCode != null && passcode != passCode.Value)
                 return Ok("Wrong Passcode!");
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_API_VARIABLE.PASS_CODE.ToString(),
                 "",
                 value
@@ -75,7 +75,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_API_VARIABLE.POST_HEADER.ToString(),
                 "",
                 value
@@ -90,7 +90,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_API_VARIABLE.POST_BODY.ToString(),
                 "",
                 value
@@ -105,7 +105,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_API_VARIABLE.GET_HEADER.ToString(),
                 "",
                 value
@@ -120,7 +120,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_EXPERT_SERVICE_CONTENT.WAIT_NEW_RESULT_DAY.ToString(),
                 terminalID,
                 value
@@ -135,7 +135,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_EXPERT_SERVICE_CONTENT.WAIT_EMPTY_RESULT_HR.ToString(),
                 terminalID,
                 value
@@ -150,7 +150,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_EXPERT_SERVICE_CONTENT.REQUEST_DOWNLOAD_ALLSYMBOLS.ToString(),
                 terminalID,
                 value
@@ -165,7 +165,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_EXPERT_SERVICE_CONTENT.REQUEST_UPLOAD_ALLSYMBOLS.ToString(),
                 terminalID,
                 value
@@ -180,7 +180,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
             if (string.IsNullOrWhiteSpace(value))
                 return Ok(Enum_API_MESSAGE.NO_REQUEST.ToString());
-            string back = await Set_TerminalID(
+            string back = await Set_ValuePair(
                 Enum_EXPERT_SERVICE_CONTENT.REQUEST_SHUTDOWN_TERMINAL_ID.ToString(),
                 terminalID,
                 value
@@ -191,7 +191,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("RESULT_MIN_REQUIRE_TRADE_PER_MONTH")]
         public async Task<IActionResult> Set_RESULT_MIN_REQUIRE_TRADE_PER_MONTH(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_TRADING_POLICY.RESULT_MIN_REQUIRE_TRADE_PER_MONTH.ToString(),
                 terminalID,
                 value
@@ -202,7 +202,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("RESULT_MIN_REQUIRE_RETURN_PER_MONTH")]
         public async Task<IActionResult> Set_RESULT_MIN_REQUIRE_RETURN_PER_MONTH(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_TRADING_POLICY.RESULT_MIN_REQUIRE_RETURN_PER_MONTH.ToString(),
                 terminalID,
                 value
@@ -213,7 +213,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("RESULT_MAX_REQUIRE_DRAWDOWN")]
         public async Task<IActionResult> Set_RESULT_MAX_REQUIRE_DRAWDOWN(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_TRADING_POLICY.RESULT_MAX_REQUIRE_DRAWDOWN.ToString(),
                 terminalID,
                 value
@@ -224,7 +224,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("RESULT_LIFE_DAY")]
         public async Task<IActionResult> Set_RESULT_LIFE_DAY(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_TRADING_POLICY.RESULT_LIFE_DAY.ToString(),
                 terminalID,
                 value
@@ -235,7 +235,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("RESULT_OFFSET_LIFE_DAY")]
         public async Task<IActionResult> Set_RESULT_OFFSET_LIFE_DAY(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_TRADING_POLICY.RESULT_OFFSET_LIFE_DAY.ToString(),
                 terminalID,
                 value
@@ -246,7 +246,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("RESULT_REQUIRE_TOTAL_DAY")]
         public async Task<IActionResult> Set_RESULT_REQUIRE_TOTAL_DAY(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_TRADING_POLICY.RESULT_REQUIRE_TOTAL_DAY.ToString(),
                 terminalID,
                 value
@@ -257,7 +257,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("RESULT_OFFSET_REQUIRE_TOTAL_DAY")]
         public async Task<IActionResult> Set_RESULT_OFFSET_REQUIRE_TOTAL_DAY(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_TRADING_POLICY.RESULT_OFFSET_REQUIRE_TOTAL_DAY.ToString(),
                 terminalID,
                 value
@@ -268,7 +268,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("CYCLE_DELETE_EMPTY_EXPERT_HOURS_INTERVAL")]
         public async Task<IActionResult> Set_CYCLE_DELETE_EMPTY_EXPERT_HOURS_INTERVAL(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_DATABASE_REFRESH.CYCLE_DELETE_EMPTY_EXPERT_HOURS_INTERVAL.ToString(),
                 terminalID,
                 value
@@ -279,7 +279,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("CYCLE_DELETE_RESULTS_EXPIRED_HOURS_INTERVAL")]
         public async Task<IActionResult> Set_CYCLE_DELETE_RESULTS_EXPIRED_HOURS_INTERVAL(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_DATABASE_REFRESH.CYCLE_DELETE_RESULTS_EXPIRED_HOURS_INTERVAL.ToString(),
                 terminalID,
                 value
@@ -290,7 +290,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("CYCLE_DELETE_LOWER_RESULT_TRADE_PER_MONTH_HOURS_INTERVAL")]
         public async Task<IActionResult> Set_CYCLE_DELETE_LOWER_RESULT_TRADE_PER_MONTH_HOURS_INTERVAL(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_DATABASE_REFRESH.CYCLE_DELETE_LOWER_RESULT_TRADE_PER_MONTH_HOURS_INTERVAL.ToString(),
                 terminalID,
                 value
@@ -299,9 +299,9 @@ namespace DOTNET_projecty_api_2.Controllers
         }
 
         [HttpPost("CYCLE_DELETE_HIGHER_RESULT_DRAWDOWN_INTERVAL")]
-        public async Task<IActionResult> Set_CYCLE_DELETE_HIGHER_RESULT_DOWN_DRAWN_INTERVAL(string terminalID, string value)
+        public async Task<IActionResult> Set_CYCLE_DELETE_HIGHER_RESULT_DRAWDOWN_INTERVAL(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_DATABASE_REFRESH.CYCLE_DELETE_HIGHER_RESULT_DRAWDOWN_INTERVAL.ToString(),
                 terminalID,
                 value
@@ -312,7 +312,7 @@ namespace DOTNET_projecty_api_2.Controllers
         [HttpPost("CYCLE_DELETE_LOWER_RESULT_RETURN_PER_MONTH_HOURS_INTERVAL")]
         public async Task<IActionResult> Set_CYCLE_DELETE_LOWER_RESULT_RETURN_PER_MONTH_HOURS_INTERVAL(string terminalID, string value)
         {
-            var back = await Set_TerminalID(
+            var back = await Set_ValuePair(
                 Enum_DATABASE_REFRESH.CYCLE_DELETE_LOWER_RESULT_RETURN_PER_MONTH_HOURS_INTERVAL.ToString(),
                 terminalID,
                 value
@@ -320,13 +320,13 @@ namespace DOTNET_projecty_api_2.Controllers
             return Ok(back);
         }
 
-        private async Task<string> Set_TerminalID(string variable, string terminalID, string value)
+        private async Task<string> Set_ValuePair(string variable, string terminalID, string value)
         {
             if (string.IsNullOrEmpty(terminalID))
                 terminalID = "NULL";
             if (string.IsNullOrWhiteSpace(terminalID))
                 terminalID = "NULL";
-            var test = await _context.Database.EnsureCreatedAsync();
+            await _context.Database.EnsureCreatedAsync();
             try
             {
                 if (_context.ValuePairs.Any(x => x.terminalID == terminalID.ToString().ToUpper() && x.Name == variable.ToString().ToUpper()))
@@ -366,14 +366,14 @@ namespace DOTNET_projecty_api_2.Controllers
                 terminalID = "NULL";
             if (string.IsNullOrWhiteSpace(terminalID))
                 terminalID = "NULL";
-            var test = await _context.Database.EnsureCreatedAsync();
+            await _context.Database.EnsureCreatedAsync();
             var outDouble = 1.0;
             if (_context.ValuePairs.Any(x => x.terminalID == terminalID.ToString().ToUpper() && x.Name == variable.ToString().ToUpper()))
             {
                 var item = _context.ValuePairs.Where(x => x.terminalID == terminalID.ToString().ToUpper() && x.Name == variable.ToString().ToUpper()).First();
                 if (!double.TryParse(item.Value, out outDouble)) return false;
                 var res = item.Last.AddHours(outDouble) <= System.DateTime.Now;
-                if (res is true) await Set_TerminalID(variable.ToString().ToUpper(), terminalID.ToString().ToUpper(), outDouble.ToString());
+                if (res is true) await Set_ValuePair(variable.ToString().ToUpper(), terminalID.ToString().ToUpper(), outDouble.ToString());
                 return res;
             }
             return false;
@@ -385,7 +385,7 @@ namespace DOTNET_projecty_api_2.Controllers
                 terminalID = "NULL";
             if (string.IsNullOrWhiteSpace(terminalID))
                 terminalID = "NULL";
-            var test = await _context.Database.EnsureCreatedAsync();
+            await _context.Database.EnsureCreatedAsync();
             try
             {
                 if (_context.ValuePairs.Any(x => x.terminalID == terminalID.ToString().ToUpper() && x.Name == variable.ToString().ToUpper()))
@@ -486,15 +486,15 @@ namespace DOTNET_projecty_api_2.Controllers
                 #region Expert Clear
                 if (_context.Experts.Any(x => string.IsNullOrEmpty(x.ExpertName)))
                 {
-                    var session = _context.Experts.Where(x => string.IsNullOrEmpty(x.ExpertName)).ToList();
-                    _context.Experts.RemoveRange(session.ToArray());
+                    var emptyExperts = _context.Experts.Where(x => string.IsNullOrEmpty(x.ExpertName)).ToList();
+                    _context.Experts.RemoveRange(emptyExperts.ToArray());
                     await _context.SaveChangesAsync();
                 }
 
                 if (_context.TesterPrograms.Any(x => string.IsNullOrEmpty(x.Expert)))
                 {
-                    var session = _context.TesterPrograms.Where(x => string.IsNullOrEmpty(x.Expert)).ToList();
-                    _context.TesterPrograms.RemoveRange(session.ToArray());
+                    var emptyPrograms = _context.TesterPrograms.Where(x => string.IsNullOrEmpty(x.Expert)).ToList();
+                    _context.TesterPrograms.RemoveRange(emptyPrograms.ToArray());
                     await _context.SaveChangesAsync();
                 }
                 #endregion

@@ -271,10 +271,10 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 return Ok("NotFound");
             }
 
-            var str = DateTime.Now.ToString("yyyy.MM.dd HH:mm");
+            var timeLocal = DateTime.Now.ToString("yyyy.MM.dd HH:mm");
             if (this.Request.Headers.ContainsKey("TimeLocal"))
             {
-                str = (string)this.Request.Headers["TimeLocal"];
+                timeLocal = (string)this.Request.Headers["TimeLocal"];
             }
 
             var culture = System.Globalization.CultureInfo.InvariantCulture;
@@ -282,7 +282,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
             try
             {
-                destinationDate = DateTime.ParseExact(str, "yyyy.MM.dd HH:mm", culture);
+                destinationDate = DateTime.ParseExact(timeLocal, "yyyy.MM.dd HH:mm", culture);
             }
             catch { }
 
@@ -295,12 +295,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 double.TryParse(temp, out time_new_day);
             }
 
-            double time_empty_day = 1;
+            double time_empty_hour = 1;
             if (_context.ValuePairs.Any(x => x.terminalID == "NULL" && x.Name == "WAIT_EMPTY_RESULT_HR"))
             {
                 var temp = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "WAIT_EMPTY_RESULT_HR").First().Value;
 
-                double.TryParse(temp, out time_empty_day);
+                double.TryParse(temp, out time_empty_hour);
             }
 
 
@@ -319,7 +319,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             }
             else
             {
-                Response.Headers.Add("ExpireAt", DateTime.Now.AddHours(time_empty_day).AddSeconds(timebetween.TotalSeconds).ToString("yyyy.MM.dd HH:mm"));
+                Response.Headers.Add("ExpireAt", DateTime.Now.AddHours(time_empty_hour).AddSeconds(timebetween.TotalSeconds).ToString("yyyy.MM.dd HH:mm"));
             }
 
             Response.Headers.Add("response-type", tradingParameter.ResponseType);
@@ -338,11 +338,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             //交易利潤
             var RESULT_MIN_REQUIRE_TRADE_PER_MONTH = Enum_TRADING_POLICY.RESULT_MIN_REQUIRE_TRADE_PER_MONTH.ToString();
             var RESULT_MIN_REQUIRE_RETURN_PER_MONTH = Enum_TRADING_POLICY.RESULT_MIN_REQUIRE_RETURN_PER_MONTH.ToString();
-            var RESULT_MAX_REQUIRE_DOWN_DRAWN = Enum_TRADING_POLICY.RESULT_MAX_REQUIRE_DRAWDOWN.ToString();
+            var RESULT_MAX_REQUIRE_DRAWDOWN = Enum_TRADING_POLICY.RESULT_MAX_REQUIRE_DRAWDOWN.ToString();
 
             var v_RESULT_MIN_REQUIRE_TRADE = GetDouble("", RESULT_MIN_REQUIRE_TRADE_PER_MONTH).Result;
             var v_RESULT_MIN_REQUIRE_RETURN_PER_MONTH = GetDouble("", RESULT_MIN_REQUIRE_RETURN_PER_MONTH).Result;
-            var v_RESULT_MAX_REQUIRE_DOWN_DRAWN = GetDouble("", RESULT_MAX_REQUIRE_DOWN_DRAWN).Result;
+            var v_RESULT_MAX_REQUIRE_DRAWDOWN = GetDouble("", RESULT_MAX_REQUIRE_DRAWDOWN).Result;
 
             //總交易天數
             var RESULT_REQUIRE_TOTAL_DAY = Enum_TRADING_POLICY.RESULT_REQUIRE_TOTAL_DAY.ToString();
@@ -370,7 +370,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             foreach (var expert in experts)
             {
                 var list_newresult = new List<TradingParameter>();
-                var TemplateList = new List<String>();
+                var listedSymbols = new List<String>();
 
                 //拿所有幣對來做過濾
                 foreach (var item in pairs)
@@ -384,7 +384,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                                 x.Expert == expert.ExpertName &&
                                 x.TestDay > totaldayfrom &&
                                 x.TestDay < totaldayto &&
-                                x.DrawDown < v_RESULT_MAX_REQUIRE_DOWN_DRAWN &&
+                                x.DrawDown < v_RESULT_MAX_REQUIRE_DRAWDOWN &&
                                 x.ReturnPerMonth > v_RESULT_MIN_REQUIRE_RETURN_PER_MONTH &&
                                 (((x.Trade / x.TestDay) * 30) > v_RESULT_MIN_REQUIRE_TRADE)
                             ).OrderByDescending(x => x.ReturnPerMonth).ToList();
@@ -396,18 +396,18 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                             filterresult.CreateAt = DateTime.Now;
                             list_newresult.Add(filterresult);
 
-                            TemplateList.Add(item.SymbolName);
+                            listedSymbols.Add(item.SymbolName);
                         }
 
 
-                        if (!TemplateList.Contains(item.SymbolName))
+                        if (!listedSymbols.Contains(item.SymbolName))
                         {
                             var emptyresult = From(new TestResult { Period = "W1", Expert = expert.ExpertName, Symbol = item.SymbolName });
                             emptyresult.ResponseType = Enum_API_MESSAGE.EMPTY_RESULT.ToString();
                             emptyresult.CreateAt = DateTime.Now;
                             list_newresult.Add(emptyresult);
                             
-                            TemplateList.Add(item.SymbolName);
+                            listedSymbols.Add(item.SymbolName);
                         }
 
                     }
@@ -501,17 +501,16 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             {
 
                 var list = await _context.TradingParameters.Where(x => x.Expert == item.ExpertName).OrderByDescending(s => s.ReturnPerMonth).ToArrayAsync();
-                var list_array = list;
 
-                for (var i = 0; i < list_array.Length; i++)
+                for (var i = 0; i < list.Length; i++)
                 {
-                    list_array[i].ProfitRange = i + 1;
+                    list[i].ProfitRange = i + 1;
 
-                    var strategy_param = new TradeParameterMethod(list_array[i]);
-                    strategy_param.ProfitRange = list_array[i].ProfitRange;
-                    list_array[i].Result = strategy_param.Result;
+                    var strategy_param = new TradeParameterMethod(list[i]);
+                    strategy_param.ProfitRange = list[i].ProfitRange;
+                    list[i].Result = strategy_param.Result;
                 }
-                _context.TradingParameters.UpdateRange(list_array);
+                _context.TradingParameters.UpdateRange(list);
             }
             var count = await _context.SaveChangesAsync();
             return count;
