@@ -165,7 +165,7 @@ namespace DOTNET_projecty_api_2.Controllers
                         var result = _context.ValuePairs.Find(id).Value;
 
                         _context.ValuePairs.Find(id).Value = Enum_API_MESSAGE.NO_REQUEST.ToString();
-                        var save = await _context.SaveChangesAsync();
+                        await _context.SaveChangesAsync();
                         return Ok(result);
                     }
                 }
@@ -199,7 +199,7 @@ namespace DOTNET_projecty_api_2.Controllers
 
                         var id = _context.ValuePairs.Where(x => x.terminalID == terminalID && x.Name == Enum_EXPERT_SERVICE_CONTENT.TERMINAL_REQUEST.ToString()).First().Id;
                         _context.ValuePairs.Find(id).Value = value;
-                        var save = await _context.SaveChangesAsync();
+                        await _context.SaveChangesAsync();
 
                         return Ok(Enum_API_MESSAGE.VALUE_UPDATED.ToString());
                     }
@@ -212,7 +212,7 @@ namespace DOTNET_projecty_api_2.Controllers
                             Last = DateTime.Now
                         });
 
-                        var save = await _context.SaveChangesAsync();
+                        await _context.SaveChangesAsync();
                         return Ok(Enum_API_MESSAGE.VALUE_CREATED.ToString());
                     }
                 }
@@ -328,7 +328,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     var id = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "GET_HEADER").First().Id;
 
                     _context.ValuePairs.Find(id).Value = headerDescription;
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 } 
                 else 
                 {
@@ -337,7 +337,7 @@ namespace DOTNET_projecty_api_2.Controllers
                         terminalID = "NULL",
                         Value = headerDescription
                     });
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 }
             }
 
@@ -385,18 +385,18 @@ namespace DOTNET_projecty_api_2.Controllers
                     var tradingParameter = _context.TradingParameters.Where(x => x.Expert == expert && x.ProfitRange.ToString() == chartNumber).OrderByDescending(x => x.ReturnPerMonth).First();
 
                     //BACKTEST RESULT DATA REQUEST
-                    ValuePairsMethod reaultData = new ValuePairsMethod(tradingParameter.Result.Split());
+                    ValuePairsMethod resultData = new ValuePairsMethod(tradingParameter.Result.Split());
 
-                    double r = reaultData.RESULT_ROI;
-                    double d = reaultData.RESULT_DD;
+                    double r = resultData.RESULT_ROI;
+                    double d = resultData.RESULT_DD;
 
-                    reaultData.RESULT_ROI = r;
-                    reaultData.RESULT_DD = d;
+                    resultData.RESULT_ROI = r;
+                    resultData.RESULT_DD = d;
 
                     //UPDATE REAL DATA
-                    tradingParameter.Result = reaultData.GetString();
-                    tradingParameter.ReturnPerMonth = reaultData.RESULT_ROI;
-                    tradingParameter.DrawDown = reaultData.RESULT_DD;
+                    tradingParameter.Result = resultData.GetString();
+                    tradingParameter.ReturnPerMonth = resultData.RESULT_ROI;
+                    tradingParameter.DrawDown = resultData.RESULT_DD;
                     
                     double wait_days = 1;
                     if(_context.ValuePairs.Any(x => x.terminalID == "NULL" && x.Name == "WAIT_NEW_RESULT_DAY"))
@@ -517,7 +517,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     var id = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "POST_HEADER").First().Id;
 
                     _context.ValuePairs.Find(id).Value = headerDescription;
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 } 
                 else 
                 {
@@ -526,7 +526,7 @@ namespace DOTNET_projecty_api_2.Controllers
                         terminalID = "NULL",
                         Value = headerDescription
                     });
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 }
 
                 //SAVE POST BODY
@@ -545,7 +545,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     var id = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "POST_BODY").First().Id;
 
                     _context.ValuePairs.Find(id).Value = body_data;
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 } 
                 else 
                 {
@@ -554,7 +554,7 @@ namespace DOTNET_projecty_api_2.Controllers
                         terminalID = "NULL",
                         Value = body_data
                     });
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 }
             }
 
@@ -588,13 +588,13 @@ namespace DOTNET_projecty_api_2.Controllers
                 //Response data extract
                 var strings = value.Replace("\r\n","&").Split('&');
 
-                ValuePairsMethod reaultData = new ValuePairsMethod(strings);
+                ValuePairsMethod resultData = new ValuePairsMethod(strings);
 
-                double r = reaultData.RESULT_ROI;
-                double d = reaultData.RESULT_DD;
+                double r = resultData.RESULT_ROI;
+                double d = resultData.RESULT_DD;
 
-                reaultData.RESULT_ROI = r;
-                reaultData.RESULT_DD = d;
+                resultData.RESULT_ROI = r;
+                resultData.RESULT_DD = d;
 
                 //BACK TEST SET FILE OF EXPERT
                 var expertTestSet = _context.Experts.Where(x => x.ExpertName == expert).ToArray().First();
@@ -604,7 +604,6 @@ namespace DOTNET_projecty_api_2.Controllers
                     testSetMethods.Expert = expertTestSet.ExpertName;
                     testSetMethods.Symbol = symbol;
                     testSetMethods.Period = period;
-                var TestSetFile = testSetMethods.GetTestSetFile();
 
                 TestSetMethods expert_methods = new TestSetMethods(testSetMethods.GetTestSetFile());
                     expert_methods.UpdateExpertValue(strings);
@@ -615,14 +614,14 @@ namespace DOTNET_projecty_api_2.Controllers
                     Expert = expertTestSet.ExpertName,
                     Symbol = symbol,
                     Period = period,
-                    ReturnPerMonth =  reaultData.RESULT_ROI,
-                    DrawDown = reaultData.RESULT_DD,
-                    TestDay = (double) reaultData.STAT_TESTDAY,
-                    Trade = (int) reaultData.STAT_TRADES,
+                    ReturnPerMonth =  resultData.RESULT_ROI,
+                    DrawDown = resultData.RESULT_DD,
+                    TestDay = resultData.STAT_TESTDAY,
+                    Trade = (int) resultData.STAT_TRADES,
                     TestSetFile = expert_methods.GetTestSetFile(),
                     RunSetfile = expert_methods.GetRunSetFile(),
                     
-                    Result = reaultData.GetString(),
+                    Result = resultData.GetString(),
                     CreateAt = DateTime.Now
                 };
                 _context.TestResults.Add(testResult);
@@ -717,7 +716,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     var id = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "POST_HEADER").First().Id;
 
                     _context.ValuePairs.Find(id).Value = headerDescription;
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 } 
                 else 
                 {
@@ -726,7 +725,7 @@ namespace DOTNET_projecty_api_2.Controllers
                         terminalID = "NULL",
                         Value = headerDescription
                     });
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 }
 
                 //SAVE POST BODY
@@ -745,7 +744,7 @@ namespace DOTNET_projecty_api_2.Controllers
                     var id = _context.ValuePairs.Where(x => x.terminalID == "NULL" && x.Name == "POST_BODY").First().Id;
 
                     _context.ValuePairs.Find(id).Value = body_data;
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 } 
                 else 
                 {
@@ -754,7 +753,7 @@ namespace DOTNET_projecty_api_2.Controllers
                         terminalID = "NULL",
                         Value = body_data
                     });
-                    var a = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                 }
             }
 
@@ -790,13 +789,13 @@ namespace DOTNET_projecty_api_2.Controllers
                 //Response data extract
                 var strings = value.Replace("\r\n","&").Split('&');
 
-                ValuePairsMethod reaultData = new ValuePairsMethod(strings);
+                ValuePairsMethod resultData = new ValuePairsMethod(strings);
 
-                double r = reaultData.RESULT_ROI;
-                double d = reaultData.RESULT_DD;
+                double r = resultData.RESULT_ROI;
+                double d = resultData.RESULT_DD;
 
-                reaultData.RESULT_ROI = r;
-                reaultData.RESULT_DD = d;
+                resultData.RESULT_ROI = r;
+                resultData.RESULT_DD = d;
 
                 //BACK TEST SET FILE OF EXPERT
                 var expertTestSet = _context.Experts.Where(x => x.ExpertName == expert).ToArray().First();
@@ -806,7 +805,6 @@ namespace DOTNET_projecty_api_2.Controllers
                     testSetMethods.Expert = expertTestSet.ExpertName;
                     testSetMethods.Symbol = symbol;
                     testSetMethods.Period = period;
-                var TestSetFile = testSetMethods.GetTestSetFile();
 
                 TestSetMethods expert_methods = new TestSetMethods(testSetMethods.GetTestSetFile());
                     expert_methods.UpdateExpertValue(strings);
@@ -817,14 +815,14 @@ namespace DOTNET_projecty_api_2.Controllers
                     Expert = expertTestSet.ExpertName,
                     Symbol = symbol,
                     Period = period,
-                    ReturnPerMonth =  reaultData.RESULT_ROI,
-                    DrawDown = reaultData.RESULT_DD,
-                    TestDay = (double) reaultData.STAT_TESTDAY,
-                    Trade = (int) reaultData.STAT_TRADES,
+                    ReturnPerMonth =  resultData.RESULT_ROI,
+                    DrawDown = resultData.RESULT_DD,
+                    TestDay = resultData.STAT_TESTDAY,
+                    Trade = (int) resultData.STAT_TRADES,
                     TestSetFile = expert_methods.GetTestSetFile(),
                     RunSetfile = expert_methods.GetRunSetFile(),
                     
-                    Result = reaultData.GetString(),
+                    Result = resultData.GetString(),
                     CreateAt = DateTime.Now
                 };
                 _context.TestResults.Add(testResult);
