@@ -35,13 +35,13 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("search/issues")]
         public async Task<IActionResult> GetSearch(string q, string sort, string order, int page)
         {
-            var _page_Size = Request.Headers["page-size"].FirstOrDefault();
-            int _bg = page - 1;
-            int _pZize = 10;
-            if (Int32.TryParse(_page_Size, out _bg))
-                _pZize = _bg;
-            if (_pZize <= 0)
-                _pZize = 10;
+            var _pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
+            int _pageIndex = page - 1;
+            int _pageSize = 10;
+            if (Int32.TryParse(_pageSizeHeader, out int _parsed))
+                _pageSize = _parsed;
+            if (_pageSize <= 0)
+                _pageSize = 10;
             if (!_context.TesterPrograms.Any())
             {
                 // Start
@@ -58,14 +58,14 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             #region GetTotalPage
             // ----------------------------------------
             TesterProgram _last = _context.TesterPrograms.OrderByDescending(x => x.ProgramId).First();
-            TesterProgram _frist = _context.TesterPrograms.OrderBy(x => x.ProgramId).First();
-            int _sp = _last.ProgramId - _frist.ProgramId + 1;
-            int _min = _frist.ProgramId;
+            TesterProgram _first = _context.TesterPrograms.OrderBy(x => x.ProgramId).First();
+            int _range = _last.ProgramId - _first.ProgramId + 1;
+            int _min = _first.ProgramId;
             int _max = _last.ProgramId;
-            _bg = page - 1;
-            int _totalPage = (_sp + _pZize - 1) / _pZize;
-            int begin_id = _min + (_bg * _pZize);
-            int end_id = begin_id + _pZize;
+            _pageIndex = page - 1;
+            int _totalPage = (_range + _pageSize - 1) / _pageSize;
+            int begin_id = _min + (_pageIndex * _pageSize);
+            int end_id = begin_id + _pageSize;
             // ----------------------------------------
             List<TesterProgram> results = await _context.TesterPrograms
                                                     .Where(x => (x.ProgramId >= begin_id) && (x.ProgramId < end_id))
@@ -95,13 +95,13 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("page")]
         public async Task<IActionResult> GetPage(int value)
         {
-            var _page_Size = Request.Headers["page-size"].FirstOrDefault();
-            int _bg = value;
-            int _pZize = 10;
-            if (Int32.TryParse(_page_Size, out _bg))
-                _pZize = _bg;
-            if (_pZize <= 0)
-                _pZize = 10;
+            var _pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
+            int _pageIndex = value;
+            int _pageSize = 10;
+            if (Int32.TryParse(_pageSizeHeader, out int _parsed))
+                _pageSize = _parsed;
+            if (_pageSize <= 0)
+                _pageSize = 10;
             if (!_context.TesterPrograms.Any())
             {
                 // Start
@@ -118,14 +118,14 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             #region GetTotalPage
             // ----------------------------------------
             TesterProgram _last = _context.TesterPrograms.OrderByDescending(x => x.ProgramId).First();
-            TesterProgram _frist = _context.TesterPrograms.OrderBy(x => x.ProgramId).First();
-            int _sp = _last.ProgramId - _frist.ProgramId + 1;
-            int _min = _frist.ProgramId;
+            TesterProgram _first = _context.TesterPrograms.OrderBy(x => x.ProgramId).First();
+            int _range = _last.ProgramId - _first.ProgramId + 1;
+            int _min = _first.ProgramId;
             int _max = _last.ProgramId;
-            _bg = value;
-            int _totalPage = (_sp + _pZize - 1) / _pZize;
-            int begin_id = _min + (_bg * _pZize);
-            int end_id = begin_id + _pZize;
+            _pageIndex = value;
+            int _totalPage = (_range + _pageSize - 1) / _pageSize;
+            int begin_id = _min + (_pageIndex * _pageSize);
+            int end_id = begin_id + _pageSize;
             // ----------------------------------------
             List<TesterProgram> results = await _context.TesterPrograms
                                                     .Where(x => (x.ProgramId >= begin_id) && (x.ProgramId < end_id))
@@ -171,24 +171,24 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             int res = 0;
             if (values.Count > 0)
             {
-                List<TesterProgram> _list = _context.TesterPrograms.ToList();
-                List<int> _lid = new List<int>();
-                foreach (var item in _list)
+                List<TesterProgram> _programs = _context.TesterPrograms.ToList();
+                List<int> _ids = new List<int>();
+                foreach (var item in _programs)
                 {
-                    _lid.Add(item.ProgramId);
+                    _ids.Add(item.ProgramId);
                 }
-                List<TesterProgram> _lst = new List<TesterProgram>();
+                List<TesterProgram> _newPrograms = new List<TesterProgram>();
                 foreach (var item in values)
                 {
-                    if (item.ProgramId == 0 || !_lid.Contains(item.ProgramId))
+                    if (item.ProgramId == 0 || !_ids.Contains(item.ProgramId))
                     {
-                        _lid.Add(item.ProgramId);
-                        _lst.Add(item);
+                        _ids.Add(item.ProgramId);
+                        _newPrograms.Add(item);
                     }
                 }
-                if (_lst.Count > 0)
+                if (_newPrograms.Count > 0)
                 {
-                    _context.TesterPrograms.AddRange(_lst);
+                    _context.TesterPrograms.AddRange(_newPrograms);
                     res = await _context.SaveChangesAsync();
                 }
             }
@@ -238,66 +238,66 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             // ----------------------------------------
             var _experts = _context.Experts.ToList();
             var _symbols = _context.Symbols.ToList();
-            var _currencys = _context.Currencies.ToList();
+            var _currencies = _context.Currencies.ToList();
             var _deposits = _context.Deposits.ToList();
             var _leverages = _context.Leverages.ToList();
             var _periods = _context.Periods.ToList();
             var _totalDays = _context.TotalDays.ToList();
             // ----------------------------------------
-            List<string> lst1 = new List<string>();
-            List<string> lst2 = new List<string>();
-            List<string> lst3 = new List<string>();
-            List<string> lst4 = new List<string>();
-            List<string> lst5 = new List<string>();
-            List<string> lst6 = new List<string>();
-            List<string> lst7 = new List<string>();
+            List<string> expertNames = new List<string>();
+            List<string> symbolNames = new List<string>();
+            List<string> currencyNames = new List<string>();
+            List<string> depositNames = new List<string>();
+            List<string> leverageNames = new List<string>();
+            List<string> periodNames = new List<string>();
+            List<string> totalDayNames = new List<string>();
             foreach (var item in _experts)
             {
-                lst1.Add(item.ExpertName);
+                expertNames.Add(item.ExpertName);
             }
             foreach (var item in _symbols)
             {
-                lst2.Add(item.SymbolName);
+                symbolNames.Add(item.SymbolName);
             }
-            foreach (var item in _currencys)
+            foreach (var item in _currencies)
             {
-                lst3.Add(item.CurrencyName);
+                currencyNames.Add(item.CurrencyName);
             }
             foreach (var item in _deposits)
             {
-                lst4.Add(item.DepositName);
+                depositNames.Add(item.DepositName);
             }
             foreach (var item in _leverages)
             {
-                lst5.Add(item.LeverageName);
+                leverageNames.Add(item.LeverageName);
             }
             foreach (var item in _periods)
             {
-                lst6.Add(item.PeriodName);
+                periodNames.Add(item.PeriodName);
             }
             foreach (var item in _totalDays)
             {
-                lst7.Add(item.TotalDayName);
+                totalDayNames.Add(item.TotalDayName);
             }
             // ----------------------------------------
             ResetDatabase();
             // ----------------------------------------
-            foreach (var item1 in lst1)
+            foreach (var expertName in expertNames)
             {
-                foreach (var item2 in lst2)
+                foreach (var symbolName in symbolNames)
                 {
-                    TesterProgram _new = new TesterProgram()
+                    TesterProgram _program = new TesterProgram()
                     {
-                        Expert = item1,
-                        Symbol = item2,
-                        Currencies = ListToString(lst3),
-                        Deposits = ListToString(lst4),
-                        Leverages = ListToString(lst5),
-                        Periods = ListToString(lst6),
-                        TotalDays = ListToString(lst7),
+                        Expert = expertName,
+                        Symbol = symbolName,
+                        Currencies = ListToString(currencyNames),
+                        Deposits = ListToString(depositNames),
+                        Leverages = ListToString(leverageNames),
+                        Periods = ListToString(periodNames),
+                        TotalDays = ListToString(totalDayNames),
                         CreateAt = DateTime.Now
                     };
-                    _context.TesterPrograms.Add(_new);
+                    _context.TesterPrograms.Add(_program);
                 }
             }
             await Task.CompletedTask;
