@@ -32,11 +32,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("search/issues")]
         public async Task<IActionResult> GetSearch(string q, string sort, string order, int page)
         {
-            string str1 = Request.Headers["page-size"].FirstOrDefault();
+            string pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
             int page_size = 0;
             int pageNumber = page - 1;
             int value = 0;
-            if (int.TryParse(str1, out value))
+            if (int.TryParse(pageSizeHeader, out value))
                 page_size = value;
 
             if (page_size <= 0)
@@ -78,11 +78,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("page")]
         public async Task<IActionResult> GetPage(int value)
         {
-            string str1 = Request.Headers["page-size"].FirstOrDefault();
+            string pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
             int pageNumber = value;
             int page_size = 0;
             int iValue = 0;
-            if (int.TryParse(str1, out iValue))
+            if (int.TryParse(pageSizeHeader, out iValue))
                 page_size = iValue;
 
             if (page_size <= 0)
@@ -142,24 +142,24 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             int res = 0;
             if (values.Count > 0)
             {
-                List<OptimizerControl> list = _context.OptimizerControls.ToList();
-                List<int> list0 = new List<int>();
-                foreach (OptimizerControl control in list)
+                List<OptimizerControl> controls = _context.OptimizerControls.ToList();
+                List<int> ids = new List<int>();
+                foreach (OptimizerControl control in controls)
                 {
-                    list0.Add(control.Id);
+                    ids.Add(control.Id);
                 }
-                List<OptimizerControl> list1 = new List<OptimizerControl>();
+                List<OptimizerControl> newControls = new List<OptimizerControl>();
                 foreach (OptimizerControl control in values)
                 {
-                    if (control.Id == 0 || !list0.Contains(control.Id))
+                    if (control.Id == 0 || !ids.Contains(control.Id))
                     {
-                        list0.Add(control.Id);
-                        list1.Add(control);
+                        ids.Add(control.Id);
+                        newControls.Add(control);
                     }
                 }
-                if (list1.Count > 0)
+                if (newControls.Count > 0)
                 {
-                    _context.OptimizerControls.AddRange(list1);
+                    _context.OptimizerControls.AddRange(newControls);
                     res = await _context.SaveChangesAsync();
                 }
             }
@@ -216,60 +216,58 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
             if (_context.TesterPrograms.Any())
             {
-                List<DOTNET_projecty_api_2.Models.TesterResults.TesterProgram> programs = _context.TesterPrograms.ToList();
+                List<TesterProgram> programs = _context.TesterPrograms.ToList();
                   
                 foreach (var item in programs)
                 {
                     if (_context.Experts.Any(x => x.ExpertName == item.Expert))
                     {
+                        DOTNET_projecty_api_2.Models.Parameters.Expert _expert = _context.Experts.Where(x => x.ExpertName == item.Expert).First();
+                        string[] periods = item.Periods.Replace("\r\n", ",").Split(',');
+                        for (int period_i = 0; period_i < periods.Length; period_i++)
                         {
-                            DOTNET_projecty_api_2.Models.Parameters.Expert _expert = _context.Experts.Where(x => x.ExpertName == item.Expert).First();
-                            string[] periods = item.Periods.Replace("\r\n", ",").Split(',');
-                            for (int period_i = 0; period_i < periods.Length; period_i++)
+                            string period = periods[period_i];
+                            string[] days = item.TotalDays.Replace("\r\n", ",").Split(',');
+
+                            for (int days_i = 0; days_i < days.Length; days_i++)
                             {
-                                string period = periods[period_i];
-                                string[] days = item.TotalDays.Replace("\r\n", ",").Split(',');
-
-                                for (int days_i = 0; days_i < days.Length; days_i++)
+                                string testday = days[days_i];
+                                if (_context.OptimizerControls.Any(x => x.Expert == item.Expert && x.Symbol == item.Symbol &&
+                                (x.Period == period) && x.TotalDay == testday))
                                 {
-                                    string testday = days[days_i];
-                                    if (_context.OptimizerControls.Any(x => x.Expert == item.Expert && x.Symbol == item.Symbol &&
-                                    (x.Period == period) && x.TotalDay == testday))
+                                    OptimizerControl optimizerControl = _context.OptimizerControls.Where(x => x.Expert == item.Expert && x.Symbol == item.Symbol && (x.Period == period) && x.TotalDay == testday).First();
+                                    optimizerControl.Expert = item.Expert;
+                                    optimizerControl.Symbol = item.Symbol;
+                                    optimizerControl.Period = period;
+                                    optimizerControl.TotalDay = testday;
+                                    DOTNET_projecty_api_2.Methods.TestSetMethods testSetMethods = new DOTNET_projecty_api_2.Methods.TestSetMethods(
+                                        optimizerControl.TestSetFile);
+                                    optimizerControl.Currency = testSetMethods.Currency;
+                                    optimizerControl.Deposit = testSetMethods.Deposit;
+                                    optimizerControl.Leverage = testSetMethods.Leverage;
+                                    optimizerControl.TestSetFile = testSetMethods.GetTestSetFile();
+                                    optimizerControl.LastTest = DateTime.MinValue;
+                                    _context.OptimizerControls.Update(optimizerControl);
+                                }
+                                else
+                                {
+                                    OptimizerControl optimizerControl = new OptimizerControl()
                                     {
-                                        OptimizerControl opt4 = _context.OptimizerControls.Where(x => x.Expert == item.Expert && x.Symbol == item.Symbol && (x.Period == period) && x.TotalDay == testday).First();
-                                        opt4.Expert = item.Expert;
-                                        opt4.Symbol = item.Symbol;
-                                        opt4.Period = period;
-                                        opt4.TotalDay = testday;
-                                        DOTNET_projecty_api_2.Methods.TestSetMethods testSetMethods = new DOTNET_projecty_api_2.Methods.TestSetMethods(
-                                            opt4.TestSetFile);
-                                        opt4.Currency = testSetMethods.Currency;
-                                        opt4.Deposit = testSetMethods.Deposit;
-                                        opt4.Leverage = testSetMethods.Leverage;
-                                        opt4.TestSetFile = testSetMethods.GetTestSetFile();
-                                        opt4.LastTest = DateTime.MinValue;
-                                        _context.OptimizerControls.Update(opt4);
-                                    }
-                                    else
-                                    {
-                                        OptimizerControl opt4 = new OptimizerControl()
-                                        {
-                                            Expert = item.Expert,
-                                            Symbol = item.Symbol,
-                                            Period = period,
-                                            TotalDay = testday,
-                                            LastTest = DateTime.MinValue
-                                        };
-                                        DOTNET_projecty_api_2.Methods.TestSetMethods testSetMethods = new DOTNET_projecty_api_2.Methods.TestSetMethods(
-                                            _expert.SetFile);
-                                        opt4.Currency = testSetMethods.Currency;
-                                        opt4.Deposit = testSetMethods.Deposit;
-                                        opt4.Leverage = testSetMethods.Leverage;
-                                        opt4.TestSetFile = testSetMethods.GetTestSetFile();
+                                        Expert = item.Expert,
+                                        Symbol = item.Symbol,
+                                        Period = period,
+                                        TotalDay = testday,
+                                        LastTest = DateTime.MinValue
+                                    };
+                                    DOTNET_projecty_api_2.Methods.TestSetMethods testSetMethods = new DOTNET_projecty_api_2.Methods.TestSetMethods(
+                                        _expert.SetFile);
+                                    optimizerControl.Currency = testSetMethods.Currency;
+                                    optimizerControl.Deposit = testSetMethods.Deposit;
+                                    optimizerControl.Leverage = testSetMethods.Leverage;
+                                    optimizerControl.TestSetFile = testSetMethods.GetTestSetFile();
 
-                                        opt4.Id = 0;
-                                        _context.OptimizerControls.Add(opt4);
-                                    }
+                                    optimizerControl.Id = 0;
+                                    _context.OptimizerControls.Add(optimizerControl);
                                 }
                             }
                         }
@@ -299,8 +297,8 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             {
                 using (DbCommand command = _context.Database.GetDbConnection().CreateCommand())
                 {
-                    bool flag = command.Connection.State == System.Data.ConnectionState.Open;
-                    if (!flag) command.Connection.Open();
+                    bool wasOpen = command.Connection.State == System.Data.ConnectionState.Open;
+                    if (!wasOpen) command.Connection.Open();
                     try
                     {
                         command.CommandText = String.Format("ALTER TABLE {0} AUTO_INCREMENT = {1};", GetTableName<T>(), value);
@@ -308,7 +306,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                     }
                     finally
                     {
-                        if (!flag) command.Connection.Close();
+                        if (!wasOpen) command.Connection.Close();
                     }
                 }
                 _ = _context.SaveChangesAsync().Result;
