@@ -46,13 +46,12 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             var maxValue = _context.Currencies.OrderByDescending(x => x.CurrencyId).First();
             var minValue = _context.Currencies.OrderBy(x => x.CurrencyId).First();
 
-            int totalSymbols = maxValue.CurrencyId - minValue.CurrencyId + 1;
+            int totalCurrencies = maxValue.CurrencyId - minValue.CurrencyId + 1;
             int min_limit = minValue.CurrencyId;
             int max_limit = maxValue.CurrencyId;
             _page = page - 1;
 
-            int result1 = ((totalSymbols + _ip - 1) / _ip);
-            int _totalPage = result1;
+            int _totalPage = ((totalCurrencies + _ip - 1) / _ip);
 
             int begin_id = min_limit + (_page * _ip);
             int end_id = begin_id + _ip;
@@ -84,12 +83,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             var maxValue = _context.Currencies.OrderByDescending(x => x.CurrencyId).First();
             var minValue = _context.Currencies.OrderBy(x => x.CurrencyId).First();
 
-            int totalSymbols = maxValue.CurrencyId - minValue.CurrencyId + 1;
+            int totalCurrencies = maxValue.CurrencyId - minValue.CurrencyId + 1;
             int min_limit = minValue.CurrencyId;
             int max_limit = maxValue.CurrencyId;
             _page = value;
-            int result1 = ((totalSymbols + _ip - 1) / _ip);
-            int _totalPage = result1;
+            int _totalPage = ((totalCurrencies + _ip - 1) / _ip);
 
             int begin_id = min_limit + (_page * _ip);
             int end_id = begin_id + _ip;
@@ -154,11 +152,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             if (_context.Currencies.Any())
             {
                 var maxValue = _context.Currencies.OrderByDescending(x => x.CurrencyId).First();
-                int min_limit = maxValue.CurrencyId;
+                int max_limit = maxValue.CurrencyId;
                 var minValue = _context.Currencies.OrderBy(x => x.CurrencyId).First();
-                int max_limit = minValue.CurrencyId;
-                this.Response.Headers.Add("max-id", min_limit.ToString());
-                this.Response.Headers.Add("min-id", max_limit.ToString());
+                int min_limit = minValue.CurrencyId;
+                this.Response.Headers.Add("max-id", max_limit.ToString());
+                this.Response.Headers.Add("min-id", min_limit.ToString());
             }
             else
             {

@@ -23,11 +23,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("search/issues")]
         public async Task<IActionResult> GetSearch(string q, string sort, string order, int page)
         {
-            string i = Request.Headers["page-size"].FirstOrDefault();
-            int limit = page - 1;
+            string pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
+            int pageIndex = page - 1;
             int pageSize = 0;
-            if (int.TryParse(i, out int j))
-                pageSize = j;
+            if (int.TryParse(pageSizeHeader, out int size))
+                pageSize = size;
             if (pageSize <= 0)
                 pageSize = 100;
             if (!_context.Deposits.Any())
@@ -43,9 +43,9 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             int minDepositId = minItem.DepositId;
             int total = maxDepositId - minDepositId + 1;
             int min_id = minDepositId;
-            limit = page - 1;
+            pageIndex = page - 1;
             int _totalPage = (total + pageSize - 1) / pageSize;
-            int begin_id = min_id + limit * pageSize;
+            int begin_id = min_id + pageIndex * pageSize;
             int end_id = begin_id + pageSize;
 
             var results = await _context.Deposits.Where(x => x.DepositId >= begin_id && x.DepositId < end_id).ToListAsync();
@@ -58,11 +58,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("page")]
         public async Task<IActionResult> GetPage(int value)
         {
-            string i = Request.Headers["page-size"].FirstOrDefault();
-            int limit = value;
+            string pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
+            int pageIndex = value;
             int pageSize = 0;
-            if (int.TryParse(i, out int j))
-                pageSize = j;
+            if (int.TryParse(pageSizeHeader, out int size))
+                pageSize = size;
             if (pageSize <= 0)
                 pageSize = 100;
             if (!_context.Deposits.Any())
@@ -78,9 +78,9 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             int minDepositId = minItem.DepositId;
             int total = maxDepositId - minDepositId + 1;
             int min_id = minDepositId;
-            limit = value;
+            pageIndex = value;
             int _totalPage = (total + pageSize - 1) / pageSize;
-            int begin_id = min_id + limit * pageSize;
+            int begin_id = min_id + pageIndex * pageSize;
             int end_id = begin_id + pageSize;
 
             var results = await _context.Deposits.Where(x => x.DepositId >= begin_id && x.DepositId < end_id).ToListAsync();

@@ -215,8 +215,8 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             {
                 using (DbCommand cmd = _context.Database.GetDbConnection().CreateCommand())
                 {
-                    bool isClosed = cmd.Connection.State == ConnectionState.Open;
-                    if (!isClosed)
+                    bool isOpen = cmd.Connection.State == ConnectionState.Open;
+                    if (!isOpen)
                     {
                         cmd.Connection.Open();
                     }
@@ -228,7 +228,7 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                     }
                     finally
                     {
-                        if (!isClosed)
+                        if (!isOpen)
                         {
                             cmd.Connection.Close();
                         }

@@ -50,11 +50,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             }
             Symbol max = _context.Symbols.OrderByDescending(x => x.SymbolId).First();
             Symbol min = _context.Symbols.OrderBy(x => x.SymbolId).First();
-            int maxValue = max.SymbolId - min.SymbolId + 1;
+            int idRange = max.SymbolId - min.SymbolId + 1;
             int beginValue = min.SymbolId;
             int endValue = max.SymbolId;
             value = page - 1;
-            int _totalPage = (maxValue + sizeValue - 1) / sizeValue;
+            int _totalPage = (idRange + sizeValue - 1) / sizeValue;
             int begin_id = beginValue + (value * sizeValue);
             int end_id = begin_id + sizeValue;
             List<Symbol> results = await _context.Symbols.Where(x => x.SymbolId >= begin_id && x.SymbolId < end_id).ToListAsync();
@@ -95,11 +95,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             }
             Symbol max = _context.Symbols.OrderByDescending(x => x.SymbolId).First();
             Symbol min = _context.Symbols.OrderBy(x => x.SymbolId).First();
-            int maxValue = max.SymbolId - min.SymbolId + 1;
+            int idRange = max.SymbolId - min.SymbolId + 1;
             int beginValue = min.SymbolId;
             int endValue = max.SymbolId;
             value = temp;
-            int _totalPage = (maxValue + sizeValue - 1) / sizeValue;
+            int _totalPage = (idRange + sizeValue - 1) / sizeValue;
             int begin_id = beginValue + (value * sizeValue);
             int end_id = begin_id + sizeValue;
             List<Symbol> results = await _context.Symbols.Where(x => x.SymbolId >= begin_id && x.SymbolId < end_id).ToListAsync();

@@ -204,22 +204,22 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
                 }
 
                 // Get diff
-                List<TestResult> products_diff = new List<TestResult>();
+                List<TestResult> results_diff = new List<TestResult>();
                 foreach (var i in values)
                 {
                     // Validate diff
                     if (i.ID == 0 || !getTestResults_id.Contains(i.ID))
                     {
                         getTestResults_id.Add(i.ID);
-                        products_diff.Add(i);
+                        results_diff.Add(i);
                     }
                 }
 
                 // Check diff
-                if (products_diff.Count > 0)
+                if (results_diff.Count > 0)
                 {
                     // Add passed test results
-                    _context.TestResults.AddRange(products_diff);
+                    _context.TestResults.AddRange(results_diff);
 
                     // Save state
                     res = await _context.SaveChangesAsync();
