@@ -30,11 +30,11 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("search/issues")]
         public async Task<IActionResult> GetSearch(string q, string sort, string order,int page)
         {
-            string hs = this.Request.Headers["page-size"].FirstOrDefault();
+            string pageSizeHeader = this.Request.Headers["page-size"].FirstOrDefault();
             int _page = page - 1;
-            Int32.TryParse(hs, out int _ip);
-            if (_ip <= 0) { _ip = 100; }
-            Paginators pgr = new Paginators(_ip);
+            Int32.TryParse(pageSizeHeader, out int _pageSize);
+            if (_pageSize <= 0) { _pageSize = 100; }
+            Paginators pgr = new Paginators(_pageSize);
             pgr.PageSize = _page;
             if (!_context.Currencies.Any())
             {
@@ -51,10 +51,10 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             int max_limit = maxValue.CurrencyId;
             _page = page - 1;
 
-            int _totalPage = ((totalCurrencies + _ip - 1) / _ip);
+            int _totalPage = ((totalCurrencies + _pageSize - 1) / _pageSize);
 
-            int begin_id = min_limit + (_page * _ip);
-            int end_id = begin_id + _ip;
+            int begin_id = min_limit + (_page * _pageSize);
+            int end_id = begin_id + _pageSize;
 
             List<Currency> results = await this._context.Currencies.Where(x => x.CurrencyId >= begin_id && x.CurrencyId < end_id).ToListAsync();
             this.Response.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -69,10 +69,10 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("page")]
         public async Task<IActionResult> GetPage(int value)
         {
-            string hs = this.Request.Headers["page-size"].FirstOrDefault();
+            string pageSizeHeader = this.Request.Headers["page-size"].FirstOrDefault();
             int _page = value;
-            Int32.TryParse(hs, out int _ip);
-            if (_ip <= 0) { _ip = 100; }
+            Int32.TryParse(pageSizeHeader, out int _pageSize);
+            if (_pageSize <= 0) { _pageSize = 100; }
             if (!_context.Currencies.Any())
             {
                 this.Response.Headers.Add("begin-id", 0.ToString());
@@ -87,10 +87,10 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
             int min_limit = minValue.CurrencyId;
             int max_limit = maxValue.CurrencyId;
             _page = value;
-            int _totalPage = ((totalCurrencies + _ip - 1) / _ip);
+            int _totalPage = ((totalCurrencies + _pageSize - 1) / _pageSize);
 
-            int begin_id = min_limit + (_page * _ip);
-            int end_id = begin_id + _ip;
+            int begin_id = min_limit + (_page * _pageSize);
+            int end_id = begin_id + _pageSize;
 
             List<Currency> results = await this._context.Currencies.Where(x => x.CurrencyId >= begin_id && x.CurrencyId < end_id).ToListAsync();
 

@@ -26,13 +26,13 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("search/issues")]
         public async Task<IActionResult> GetSearch(string q, string sort, string order, int page)
         {
-            string paging = Request.Headers["page-size"].FirstOrDefault();
+            string pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
 
             int pageNum = page - 1;
-            int paging1 = 0;
-            int.TryParse(paging, out paging1);
-            if (paging1 <= 0)
-                paging1 = 100;
+            int pageSize = 0;
+            int.TryParse(pageSizeHeader, out pageSize);
+            if (pageSize <= 0)
+                pageSize = 100;
 
             if (!_context.TotalDays.Any())
             {
@@ -52,9 +52,9 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
             pageNum = page - 1;
 
-            int _totalPage = ((_count + paging1 - 1) / paging1);
-            int begin_id = _start + (pageNum * paging1);
-            int end_id = begin_id + paging1;
+            int _totalPage = ((_count + pageSize - 1) / pageSize);
+            int begin_id = _start + (pageNum * pageSize);
+            int end_id = begin_id + pageSize;
 
             List<TotalDay> results = await _context.TotalDays.
                 Where(x => x.TotalDayId >= begin_id && x.TotalDayId < end_id).ToListAsync();
@@ -73,13 +73,13 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
         [HttpGet("page")]
         public async Task<IActionResult> GetPage(int value)
          {
-            string paging = Request.Headers["page-size"].FirstOrDefault();
+            string pageSizeHeader = Request.Headers["page-size"].FirstOrDefault();
 
             int pageNum = value;
-            int paging1 = 0;
-            int.TryParse(paging, out paging1);
-            if (paging1 <= 0)
-                paging1 = 100;
+            int pageSize = 0;
+            int.TryParse(pageSizeHeader, out pageSize);
+            if (pageSize <= 0)
+                pageSize = 100;
 
             if (!_context.TotalDays.Any())
             {
@@ -100,9 +100,9 @@ namespace DOTNET_projecty_api_2.Controllers.Framework
 
             pageNum = value;
 
-            int _totalPage = ((_count + paging1 - 1) / paging1);
-            int begin_id = _start + (pageNum * paging1);
-            int end_id = begin_id + paging1;
+            int _totalPage = ((_count + pageSize - 1) / pageSize);
+            int begin_id = _start + (pageNum * pageSize);
+            int end_id = begin_id + pageSize;
 
             List<TotalDay> results = await _context.TotalDays.
                 Where(x => x.TotalDayId >= begin_id && x.TotalDayId < end_id).ToListAsync();
